@@ -1,0 +1,22 @@
+using FluentMigrator.Builders.Create.Table;
+using MelveVo.Plugin.Shipping.ShippingRules.Domain;
+using Nop.Data.Extensions;
+using Nop.Data.Mapping.Builders;
+
+namespace MelveVo.Plugin.Shipping.ShippingRules.Data
+{
+    /// <summary>
+    /// Represents a shipping rule product entity builder
+    /// </summary>
+    public partial class ShippingRuleProductBuilder : NopEntityBuilder<ShippingRuleProduct>
+    {
+        /// <summary>
+        /// Apply entity configuration
+        /// </summary>
+        /// <param name="table">Create table expression builder</param>
+        public override void MapEntity(CreateTableExpressionBuilder table)
+        {
+            _ = table.WithColumn(nameof(ShippingRuleProduct.ShippingRuleId)).AsInt32().ForeignKey<ShippingRule>();
+        }
+    }
+}

@@ -1,0 +1,315 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Shipping.ShippingRules.Domain;
+using MelveVo.Plugin.Shipping.ShippingRules.Infrastructure.Cache;
+using Nop.Core;
+using Nop.Core.Domain.Cms;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.ExportImport;
+using Nop.Services.Helpers;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Core.Caching;
+
+namespace MelveVo.Plugin.Shipping.ShippingRules.Services
+{
+    /// <summary>
+    /// Shipping service 
+    /// </summary>
+    public partial class AdvancedShippingService : ShippingService
+    {
+        #region Methods
+
+        /// <summary>
+        /// Gets the computed shipping options
+        /// </summary>
+        /// <param name="cart">A list of shopping cart items for which need to create an options; pass null</param>
+        /// <param name="shippingAddress">Shipping address</param>
+        /// <param name="customer">Customer (for which need to create shipping options); pass null</param>
+        /// <param name="allowedShippingRateComputationMethodSystemName">Filter by name of allowed system shipping rate provider; pass null to load all records</param>
+        /// <param name="storeId">Load records allowed only in a specified store; pass 0 to load all records</param>
+        /// <returns>
+        /// Represents a response of getting shipping options
+        /// </returns>
+        public override async Task<GetShippingOptionResponse> GetShippingOptionsAsync(IList<ShoppingCartItem> cart, Address shippingAddress,
+            Customer customer, string allowedShippingRateComputationMethodSystemName = null, int storeId = 0)
+        {          
+            var response = await base.GetShippingOptionsAsync(cart, shippingAddress, customer, allowedShippingRateComputationMethodSystemName, storeId);
+
+            if (!response.ShippingOptions.Any())
+                return response;
+
+            if (!_plugin.Enabled)
+                return response;
+
+            LicenseStatus status;
+
+            try
+            {
+                status = await _licenseService.GetLicenseStatusAsync();
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    await _logger.ErrorAsync(ex.Message, ex);
+                }
+                catch { }
+                return response;
+            }
+
+            if (status is LicenseStatus.Expired or LicenseStatus.TrialExpired)
+            {
+                await ShowLocalizableErrorMessageAsync($"The license key status is {status}");
+                return response;
+            }
+
+            CacheKey cacheKey = _cacheManager
+                .PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_All_CacheKey);
+            var rules = await _cacheManager.GetAsync(cacheKey,
+                async () => (await _repo.GetAllShippingRulesAsync(pageSize: int.MaxValue - 1)).ToList()
+            );
+
+            if (!rules.Any()) {
+                response.ShippingOptions = response.ShippingOptions.OrderBy(s => s.Rate).ToList();
+                return response;
+            }
+            
+            Int32 param_id = 0; //Next Step to run id. If 0 then start
+            var toTest = new List<ShippingOption>();
+            toTest.AddRange(response.ShippingOptions);
+
+            if (_isDebug)
+            {
+                var sb = new StringBuilder();
+                sb.AppendLine("Found shipping option/s:");
+                foreach (var so in toTest)
+                {
+                    sb.AppendLine($"{so.ShippingRateComputationMethodSystemName} : {so.Name} : {so.Rate}");
+                }
+                await ShowLocalizableErrorMessageAsync(sb.ToString());
+            }
+            
+            var subjectedOptions = new List<ShippingOption>();
+            
+            foreach (var rule in rules)
+            {
+                if(_isDebug)
+                {
+                    var sb = new StringBuilder();
+                    sb.AppendLine($"{rule.Id}");
+                    sb.AppendLine($"Utc: {DateTime.UtcNow}");
+                    sb.AppendLine($"Now: {DateTime.Now}");
+                    if (rule.StartDateTimeUtc.HasValue)
+                        sb.AppendLine($"StartDateTimeUtc {rule.StartDateTimeUtc}");
+                    if (rule.EndDateTimeUtc.HasValue)
+                        sb.AppendLine($"EndDateTimeUtc {rule.EndDateTimeUtc}"); 
+                    if (rule.StartTimeUtc.HasValue)
+                    {
+                        var timeUtc = (await _dateTimeHelper.ConvertToUserTimeAsync(rule.StartTimeUtc.Value,
+                            DateTimeKind.Utc));
+                        sb.AppendLine($"StartTimeUtc {timeUtc.ToString("h:mm:ss tt")}");
+                    }
+                    if (rule.EndTimeUtc.HasValue)          
+                    {
+                        var timeUtc = (await _dateTimeHelper.ConvertToUserTimeAsync(rule.EndTimeUtc.Value,
+                            DateTimeKind.Utc));
+                        sb.AppendLine($"EndTimeUtc {timeUtc.ToString("h:mm:ss tt")}");
+                    }
+
+                    await ShowLocalizableErrorMessageAsync(sb.ToString());
+                }
+
+                if (param_id != 0 && param_id != rule.Id)
+                    continue;
+
+                var splitshippingCarriers = (rule.ShippingCarriers ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                var splitIncludeShippingMethods = (rule.IncludeShippingMethods ?? "").Split(new string[] { "\r", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                var splitExceptShippingMethods = (rule.ExceptShippingMethods ?? "").Split(new string[] { "\r", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+
+                if (!await ValidateAsync(rule, cart, shippingAddress, customer, storeId))
+                {
+                    var sb = new StringBuilder();
+                    sb.AppendLine($"Rule.validation == false, rule id = {rule.Id}");
+
+                    if (rule.ActionType == ActionType.HideIfNotValid)
+                    {
+                        if (_isDebug)
+                            sb.AppendLine($"rule.ActionType == HideIfNotValid");
+
+                        foreach (var so in toTest.ToList())
+                        {
+                            if (!splitshippingCarriers.Any()
+                                || splitshippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName)))
+                            {
+                                if (!splitIncludeShippingMethods.Any()
+                                    || splitIncludeShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
+                                {
+                                    if (_isDebug)
+                                        sb.AppendLine($"Remove -> {so.ShippingRateComputationMethodSystemName} :: {so.Name}");
+                                    toTest.Remove(so);
+                                }
+                            }
+                        }
+                    }
+
+                    if (_isDebug)
+                        await ShowLocalizableErrorMessageAsync(sb.ToString());
+
+                    param_id = rule.ActionType == ActionType.Continue ? rule.NextStepId : 0;
+                    continue;
+                }
+
+                if (_isDebug)
+                    await ShowLocalizableErrorMessageAsync($"Validate Rule.True -> {rule.Id}");
+
+                foreach (var so in toTest.ToList())
+                {
+                    var sb = new StringBuilder();
+                    if (_isDebug)
+                        sb.AppendLine(
+                            $"so = {rule.Id} - {so.ShippingRateComputationMethodSystemName}: {so.Name} - rate = {so.Rate}");
+
+                    var validate = !splitshippingCarriers.Any();
+
+                    if (splitshippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName, StringComparison.InvariantCultureIgnoreCase)))
+                    {
+                        if (_isDebug) 
+                            sb.AppendLine($"ShippingRateComputationMethodSystemName = true");
+                        validate = true;
+                    }
+
+                    if (validate && splitIncludeShippingMethods.Any())
+                    {
+                        if (splitIncludeShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
+                        {
+                            if (_isDebug) 
+                                sb.AppendLine($"IncludeShippingMethods = true");
+                        }
+                        else
+                        {
+                            if (_isDebug) 
+                                sb.AppendLine($"IncludeShippingMethods = false");
+                            validate = false;
+                        }
+                    }
+
+                    if (validate && splitExceptShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
+                    {
+                        if (_isDebug) 
+                            sb.AppendLine($"ExceptShippingMethods = false");
+                        validate = false;
+                    }
+
+                    if (validate)
+                    {
+                        if (_isDebug) 
+                            sb.AppendLine($"Subjected = true");
+                        if (rule.ActionType == ActionType.HideIfValid)
+                        {
+                            toTest.Remove(so);
+                        }
+                        else
+                        {
+                            if (!rule.CumulativeRates)
+                                toTest.Remove(so);
+
+                            so.Rate = GetRate(rule, so.Rate);
+
+                            //Add within loop to preserve shipping rule order
+                            subjectedOptions.Add(so);
+                        }
+                    }
+                    else if (_isDebug)
+                    {
+                        sb.AppendLine($"Subjected != true");
+                    }
+
+                    if (_isDebug)
+                        await ShowLocalizableErrorMessageAsync(sb.ToString());
+                }
+
+                if (subjectedOptions.Any())
+                {
+                    if (rule.ActionType == ActionType.Exit)
+                    {
+                        //Add remaining so
+                        foreach (var so in toTest)
+                            subjectedOptions.Add(so);
+
+                        toTest.Clear();
+                    }
+                    else if (rule.ActionType == ActionType.ExitAndRemove)
+                    {
+                        toTest.Clear();
+                    }
+                }
+
+                if (!toTest.Any())
+                    break;
+
+                if (rule.ActionType == ActionType.Continue)
+                {
+                    param_id = rule.NextStepId;
+                }
+                else param_id = 0;
+            }
+
+            if (toTest.Any())
+            {
+                //Add remaining so w/o modifications
+                subjectedOptions.AddRange(toTest);
+            }
+
+            var allowedshippingOptions = new List<ShippingOption>();
+
+            foreach (var option in response.ShippingOptions)
+            {
+                var tmp = subjectedOptions.FirstOrDefault(s =>
+                    s.ShippingRateComputationMethodSystemName.Equals(
+                        option.ShippingRateComputationMethodSystemName,
+                        StringComparison.InvariantCultureIgnoreCase
+                        ) &&
+                    s.Name.Equals(option.Name,
+                        StringComparison.InvariantCultureIgnoreCase
+                    )
+                );
+
+                if (tmp != null)
+                {
+                    allowedshippingOptions.Add(tmp);
+                }
+            }
+
+            response.ShippingOptions = allowedshippingOptions;
+
+            if (_isDebug)
+            {
+                var sb = new StringBuilder();
+                sb.AppendLine("Found shipping option/s:");
+                foreach (var so in response.ShippingOptions)
+                {
+                    sb.AppendLine($"{so.ShippingRateComputationMethodSystemName} : {so.Name} : {so.Rate}");
+                }
+                await ShowLocalizableErrorMessageAsync(sb.ToString());
+            }
+            return response;
+        }
+
+        #endregion
+
+    }
+}

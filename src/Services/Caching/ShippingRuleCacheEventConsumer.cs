@@ -1,0 +1,21 @@
+using System.Threading.Tasks;
+using MelveVo.Plugin.Shipping.ShippingRules.Domain;
+using Nop.Services.Caching;
+
+namespace MelveVo.Plugin.Shipping.ShippingRules.Services.Caching;
+
+/// <summary>
+/// Cache event consumer for shipping rule caching events.
+/// </summary>
+/// <seealso cref="CacheEventConsumer&lt;ShippingRule&gt;" />
+public class ShippingRuleCacheEventConsumer : CacheEventConsumer<ShippingRule>
+{
+    /// <summary>
+    /// Clears the entity cache.
+    /// </summary>
+    /// <param name="entity">The entity.</param>
+    protected override async Task ClearCacheAsync(ShippingRule entity)
+    {
+        await RemoveByPrefixAsync(ShippingRulesModelCacheDefaults.ShippingRuleListPrefixCacheKey);
+    }
+}
