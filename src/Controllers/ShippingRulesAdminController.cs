@@ -34,7 +34,6 @@ using Nop.Web.Framework.Mvc.Filters;
 using Nop.Web.Framework.Mvc.ModelBinding;
 using MelveVo.Plugin.Shipping.ShippingRules.Services;
 using MelveVo.Plugin.Shipping.ShippingRules.Domain;
-using Nop.Web.Areas.Admin.Controllers;
 using MelveVo.Plugin.Shipping.ShippingRules.Logger;
 
 namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
@@ -65,7 +64,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
         private readonly IWebHelper _webHelper;
         private readonly ILogger _logger;
         private readonly TestDataPlugin _versionService;
-        private readonly FNSLogger _fnsLogger;
+        private readonly ZENDATRALogger _fnsLogger;
 
         private bool _showDebugInfo = false;
 
@@ -92,7 +91,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
             ILogger logger,
             IWebHelper webHelper,
             TestDataPlugin vsn,
-            FNSLogger fnsLogger)
+            ZENDATRALogger fnsLogger)
             
         {
             _categoryModelFactory = categoryModelFactory;

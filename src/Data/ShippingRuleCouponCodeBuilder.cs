@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Data
         public override void MapEntity(CreateTableExpressionBuilder table)
         {
             _ = table.
-               WithColumn(nameof(ShippingRuleCouponCode.Code)).AsString(100).NotNullable().
+               WithColumn(nameof(ShippingRuleCouponCode.CouponCode)).AsString(100).NotNullable().
                WithColumn(nameof(ShippingRuleCouponCode.ShippingRuleId)).AsInt32().ForeignKey<ShippingRule>();
         }
     }

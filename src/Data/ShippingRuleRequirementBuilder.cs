@@ -18,11 +18,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Data
         public override void MapEntity(CreateTableExpressionBuilder table)
         {
             _ = table.
-               WithColumn(nameof(ShippingRuleRequirement.DeliveryDateFormatId)).AsString(25).Nullable().
-               WithColumn(nameof(ShippingRuleRequirement.EstimatedDaysToDeliver)).AsString(100).Nullable().
-               WithColumn(nameof(ShippingRuleRequirement.ZipPostalCodeRestriction)).AsString(20).Nullable().
-               WithColumn(nameof(ShippingRuleRequirement.StoreId)).AsInt32().ForeignKey<ShippingRule>().
-               WithColumn(nameof(ShippingRuleRequirement.CustomerRoleId)).AsInt32().Nullable().ForeignKey<ShippingRuleRequirement>(onDelete: Rule.None);
+               WithColumn(nameof(ShippingRuleRequirement.ShippingRuleId)).AsInt32().ForeignKey<ShippingRule>().
+               WithColumn(nameof(ShippingRuleRequirement.ParentId)).AsInt32().Nullable().ForeignKey<ShippingRuleRequirement>(onDelete: Rule.None);
         }
     }
 }

@@ -451,7 +451,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Factories
                 #endregion
                 #region Common
                 //ACL (customer roles)
-                await _aclSupportedModelFactory.PrepareModelCustomerRolesAsync(model, null);
+                await _aclSupportedModelFactory.PrepareModelCustomerRolesAsync(model, shippingRule);
 
                 //stores
                 await _storeMappingSupportedModelFactory.PrepareModelStoresAsync(model, shippingRule, excludeProperties);

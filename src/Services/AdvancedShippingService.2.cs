@@ -15,20 +15,20 @@ public partial class AdvancedShippingService : ShippingService
     {
         var requirementOperator = requirement.RequirementOperator;
 
-        var _isMatch = MatchCategories(productCategoryId, ruleCategoryId, requirementOperator);
+        var _isMatch = TestIntegers(productCategoryId, ruleCategoryId, requirementOperator);
 
         if (IsRequireAll(requirementOperator))
         {
             if (!_isMatch)
             {
-                if (ShowDebug)
+                if (showDebugInfo)
                     debug.AppendLine($"IsChildAsync - Check 'ruleCategoryId:{ruleCategoryId}' IS REQUIRED, However - 'productCategoryId:{productCategoryId}' does not match, return:{_isMatch}");
                 return _isMatch;
             }
         }
         else if (_isMatch)
         {
-            if (ShowDebug)
+            if (showDebugInfo)
                 debug.AppendLine($"IsChildAsync - Check 'ruleCategoryId:{ruleCategoryId}' No required, however 'productCategoryId:{productCategoryId}' does match, return:{_isMatch}");
             return _isMatch;
         }
@@ -38,19 +38,19 @@ public partial class AdvancedShippingService : ShippingService
         {
             var categoryId = child.Id;
             _isMatch = await IsChildAsync(categoryId, productCategoryId, requirement, debug);
-            if (ShowDebug)
+            if (showDebugInfo)
                 debug.AppendLine($"IsChildAsync - Check Subcategory:{categoryId} is Child of 'productCategoryId:{productCategoryId}', return result:{_isMatch}");
             if (IsRequireAll(requirementOperator))
                 if (!_isMatch)
                 {
-                    if (ShowDebug)
+                    if (showDebugInfo)
                         debug.AppendLine($"IsChildAsync - Check Category No Match, return:{_isMatch}");
                     return _isMatch;
                 }
             if (!IsRequireAll(requirementOperator))
                 if (_isMatch)
                 {
-                    if (ShowDebug)
+                    if (showDebugInfo)
                         debug.AppendLine($"IsChildAsync - Check Category IS Child, return:{_isMatch}");
                     return _isMatch;
                 }

@@ -46,9 +46,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
         {
             if (shippingRule.WidthFrom != null && width < shippingRule.WidthFrom)
             {
-                if (_shippingRulesSettings.EnableDebugMode)
+                if (_shippingRulesSettings.showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogIfEnabledAsync(
                         string.Format(
                             await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchWidthMatch),
                             shippingRule.Id, width, shippingRule.WidthFrom));
@@ -58,9 +58,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             if (shippingRule.WidthTo != null && width > shippingRule.WidthTo)
             {
-                if (_shippingRulesSettings.EnableDebugMode)
+                if (_shippingRulesSettings.showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogIfEnabledAsync(
                         string.Format(
                             await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchWidthDoesntMatch),
                             shippingRule.Id, width, shippingRule.WidthTo));
@@ -69,9 +69,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             }
             if (shippingRule.LengthFrom != null && length < shippingRule.LengthFrom)
             {
-                if (_shippingRulesSettings.EnableDebugMode)
+                if (_shippingRulesSettings.showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogIfEnabledAsync(
                         string.Format(
                             await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchLengthMatch),
                             shippingRule.Id, length, shippingRule.LengthFrom));
@@ -81,9 +81,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             if (shippingRule.LengthTo != null && length > shippingRule.LengthTo)
             {
-                if (_shippingRulesSettings.EnableDebugMode)
+                if (_shippingRulesSettings.showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogIfEnabledAsync(
                         string.Format(
                             await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchLengthDoesntMatch),
                             shippingRule.Id, length, shippingRule.LengthTo));
@@ -93,9 +93,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             if (shippingRule.HeightFrom != null && height < shippingRule.HeightFrom)
             {
-                if (_shippingRulesSettings.EnableDebugMode)
+                if (_shippingRulesSettings.showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogIfEnabledAsync(
                         string.Format(
                             await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchHeightMatch),
                             shippingRule.Id, height, shippingRule.HeightFrom));
@@ -105,9 +105,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             if (shippingRule.HeightTo != null && height > shippingRule.HeightTo)
             {
-                if (_shippingRulesSettings.EnableDebugMode)
+                if (_shippingRulesSettings.showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogIfEnabledAsync(
                         string.Format(
                             await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchHeightDoesntMatch),
                             shippingRule.Id, height, shippingRule.HeightTo));
@@ -120,9 +120,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 var girth = length + 2 * (width + height);
                 if (shippingRule.GirthFrom != null && girth < shippingRule.GirthFrom)
                 {
-                    if (_shippingRulesSettings.EnableDebugMode)
+                    if (_shippingRulesSettings.showDebugInfo)
                     {
-                        await LogInformationAsync(
+                        await LogIfEnabledAsync(
                             string.Format(
                                 await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchGirthMatch),
                                 shippingRule.Name, shippingRule.Id, length, shippingRule.GirthFrom));
@@ -132,9 +132,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                 if (shippingRule.GirthTo != null && girth > shippingRule.GirthTo)
                 {
-                    if (_shippingRulesSettings.EnableDebugMode)
+                    if (_shippingRulesSettings.showDebugInfo)
                     {
-                        await LogInformationAsync(
+                        await LogIfEnabledAsync(
                             string.Format(
                                 await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchGirthDoesntMatch),
                                 shippingRule.Name, shippingRule.Id, length, shippingRule.GirthTo));

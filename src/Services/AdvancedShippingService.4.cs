@@ -30,12 +30,12 @@ public partial class AdvancedShippingService : ShippingService
         if (!response.PickupPoints.Any())
             return response;
 
-        if (!_shippingRuleSetting.Enabled)
+        if (!_shippingRulesSettings.Enabled)
             return response;
 
         var shippingRules = await _cacheManager
             .GetAsync(_cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_All_CacheKey),
-                async () => (await _shippingRuleRepository.GetAllShippingRulesAsync()).ToList());
+                async () => (await _shippingRulesService.GetAllShippingRulesAsync()).ToList());
         if (!shippingRules.Any())
             return response;
 
@@ -43,7 +43,7 @@ public partial class AdvancedShippingService : ShippingService
         var itemPickupPoints = new List<PickupPoint>();
         itemPickupPoints.AddRange(response.PickupPoints);
 
-        if (_shippingRuleSetting.LogEnabled)
+        if (_shippingRulesSettings.showDebugInfo)
         {
             var str = new StringBuilder();
             str.AppendLine("PickupPoints");
@@ -58,7 +58,7 @@ public partial class AdvancedShippingService : ShippingService
 
         foreach (var shippingRule in shippingRules)
         {
-            if (_shippingRuleSetting.LogEnabled)
+            if (_shippingRulesSettings.showDebugInfo)
             {
                 var str = new StringBuilder();
                 var dt = DateTime.UtcNow;
@@ -96,9 +96,9 @@ public partial class AdvancedShippingService : ShippingService
                 (shippingRule.IncludeShippingMethods ?? string.Empty).Split(new[] { "@@", "@", "|" },
                     StringSplitOptions.RemoveEmptyEntries);
 
-            if (await ValidateShippingRuleAsync(shippingRule, cart, address, customer, storeId))
+            if (await IsShippingRuleValidAsync(shippingRule, cart, customer, address, storeId))
             {
-                if (_shippingRuleSetting.LogEnabled)
+                if (_shippingRulesSettings.showDebugInfo)
                     await _logger.InsertLogAsync(Nop.Core.Domain.Logging.LogLevel.Warning,
                         $"Rule found {shippingRule.Id}");
 
@@ -110,7 +110,7 @@ public partial class AdvancedShippingService : ShippingService
                 {
                     var str = new StringBuilder();
 
-                    if (_shippingRuleSetting.LogEnabled)
+                    if (_shippingRulesSettings.showDebugInfo)
                         str.AppendLine(
                             $"{shippingRule.Id} - {pickupPoint.ProviderSystemName}/{pickupPoint.Name}/{pickupPoint.PickupFee}");
 
@@ -119,7 +119,7 @@ public partial class AdvancedShippingService : ShippingService
                     if (!shippingCarriers.Any() || shippingCarriers.Any(s =>
                             s.Equals(pickupPoint.ProviderSystemName, StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        if (_shippingRuleSetting.LogEnabled)
+                        if (_shippingRulesSettings.showDebugInfo)
                             str.AppendLine("Carrier ok");
                         validRule = true;
                     }
@@ -129,12 +129,12 @@ public partial class AdvancedShippingService : ShippingService
                         if (shippingMethods.Any(s =>
                                 s.Equals(pickupPoint.Name, StringComparison.InvariantCultureIgnoreCase)))
                         {
-                            if (_shippingRuleSetting.LogEnabled)
+                            if (_shippingRulesSettings.showDebugInfo)
                                 str.AppendLine("ShippingMethod ok");
                         }
                         else
                         {
-                            if (_shippingRuleSetting.LogEnabled)
+                            if (_shippingRulesSettings.showDebugInfo)
                                 str.AppendLine("ShippingMethod notok");
                             validRule = false;
                         }
@@ -143,14 +143,14 @@ public partial class AdvancedShippingService : ShippingService
                     if (validRule && exceptShippingMethods.Any() && exceptShippingMethods.Any(s =>
                             s.Equals(pickupPoint.Name, StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        if (_shippingRuleSetting.LogEnabled)
+                        if (_shippingRulesSettings.showDebugInfo)
                             str.AppendLine("ShippingMethod notok - exception");
                         validRule = false;
                     }
 
                     if (validRule)
                     {
-                        if (_shippingRuleSetting.LogEnabled)
+                        if (_shippingRulesSettings.showDebugInfo)
                             str.AppendLine("Rule ok");
                         //remove pickup point
                         if (!shippingRule.CumulativeRates ||
@@ -160,17 +160,17 @@ public partial class AdvancedShippingService : ShippingService
                         //change fee
                         if (shippingRule.ActionType != Domain.ActionType.HideIfValid)
                         {
-                            pickupPoint.PickupFee = ApplyRate(shippingRule, pickupPoint.PickupFee);
+                            pickupPoint.PickupFee = CalculateRate(shippingRule, pickupPoint.PickupFee);
                             newCollect.Add(pickupPoint);
                         }
                     }
                     else
                     {
-                        if (_shippingRuleSetting.LogEnabled)
+                        if (_shippingRulesSettings.showDebugInfo)
                             str.AppendLine("Rule notok");
                     }
 
-                    if (_shippingRuleSetting.LogEnabled)
+                    if (_shippingRulesSettings.showDebugInfo)
                         await _logger.InsertLogAsync(Nop.Core.Domain.Logging.LogLevel.Warning, str.ToString());
                 }
 
@@ -198,7 +198,7 @@ public partial class AdvancedShippingService : ShippingService
 
                 if (shippingRule.ActionType == Domain.ActionType.HideIfNotValid)
                 {
-                    if (_shippingRuleSetting.LogEnabled)
+                    if (_shippingRulesSettings.showDebugInfo)
                         str.AppendLine("HideIfNotValid");
 
                     foreach (var pickupPoint in itemPickupPoints.ToList())
@@ -206,14 +206,14 @@ public partial class AdvancedShippingService : ShippingService
                             (!shippingMethods.Any() || shippingMethods.Any(s =>
                                 s.Equals(pickupPoint.Name, StringComparison.InvariantCultureIgnoreCase))))
                         {
-                            if (_shippingRuleSetting.LogEnabled)
+                            if (_shippingRulesSettings.showDebugInfo)
                                 str.AppendLine(
                                     $"remove pickup point, Provider: {pickupPoint.ProviderSystemName},Name: {pickupPoint.Name}");
                             itemPickupPoints.Remove(pickupPoint);
                         }
                 }
 
-                if (_shippingRuleSetting.LogEnabled)
+                if (_shippingRulesSettings.showDebugInfo)
                     await _logger.InsertLogAsync(Nop.Core.Domain.Logging.LogLevel.Warning, str.ToString());
             }
 
@@ -235,7 +235,7 @@ public partial class AdvancedShippingService : ShippingService
 
         response.PickupPoints = pickupPoints;
 
-        if (_shippingRuleSetting.LogEnabled)
+        if (_shippingRulesSettings.showDebugInfo)
         {
             var str = new StringBuilder();
             str.AppendLine("AfterPickupPoints");

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Shipping.ShippingRules.Domain;
 using MelveVo.Plugin.Shipping.ShippingRules.Infrastructure.Cache;
 using Nop.Core;
-using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -15,7 +14,6 @@ using Nop.Core.Domain.Shipping;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
-using Nop.Services.ExportImport;
 using Nop.Services.Helpers;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
@@ -52,14 +50,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (!response.ShippingOptions.Any())
                 return response;
 
-            if (!_plugin.Enabled)
+            if (!_shippingRulesSettings.Enabled)
                 return response;
 
             LicenseStatus status;
 
             try
             {
-                status = await _licenseService.GetLicenseStatusAsync();
+                status = await _vsn.GetLicenseStatusAsync();
             }
             catch (Exception ex)
             {
@@ -73,14 +71,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             if (status is LicenseStatus.Expired or LicenseStatus.TrialExpired)
             {
-                await ShowLocalizableErrorMessageAsync($"The license key status is {status}");
+                await LogIfEnabledAsync($"The license key status is {status}");
                 return response;
             }
 
             CacheKey cacheKey = _cacheManager
                 .PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_All_CacheKey);
             var rules = await _cacheManager.GetAsync(cacheKey,
-                async () => (await _repo.GetAllShippingRulesAsync(pageSize: int.MaxValue - 1)).ToList()
+                async () => (await _shippingRulesService.GetAllShippingRulesAsync(pageSize: int.MaxValue - 1)).ToList()
             );
 
             if (!rules.Any()) {
@@ -92,7 +90,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             var toTest = new List<ShippingOption>();
             toTest.AddRange(response.ShippingOptions);
 
-            if (_isDebug)
+            if (showDebugInfo)
             {
                 var sb = new StringBuilder();
                 sb.AppendLine("Found shipping option/s:");
@@ -100,14 +98,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 {
                     sb.AppendLine($"{so.ShippingRateComputationMethodSystemName} : {so.Name} : {so.Rate}");
                 }
-                await ShowLocalizableErrorMessageAsync(sb.ToString());
+                await LogIfEnabledAsync(sb.ToString());
             }
             
             var subjectedOptions = new List<ShippingOption>();
             
             foreach (var rule in rules)
             {
-                if(_isDebug)
+                if(showDebugInfo)
                 {
                     var sb = new StringBuilder();
                     sb.AppendLine($"{rule.Id}");
@@ -130,7 +128,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         sb.AppendLine($"EndTimeUtc {timeUtc.ToString("h:mm:ss tt")}");
                     }
 
-                    await ShowLocalizableErrorMessageAsync(sb.ToString());
+                    await LogIfEnabledAsync(sb.ToString());
                 }
 
                 if (param_id != 0 && param_id != rule.Id)
@@ -140,14 +138,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 var splitIncludeShippingMethods = (rule.IncludeShippingMethods ?? "").Split(new string[] { "\r", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 var splitExceptShippingMethods = (rule.ExceptShippingMethods ?? "").Split(new string[] { "\r", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
-                if (!await ValidateAsync(rule, cart, shippingAddress, customer, storeId))
+                if (!await IsShippingRuleValidAsync(rule, cart, customer, shippingAddress, storeId))
                 {
                     var sb = new StringBuilder();
                     sb.AppendLine($"Rule.validation == false, rule id = {rule.Id}");
 
                     if (rule.ActionType == ActionType.HideIfNotValid)
                     {
-                        if (_isDebug)
+                        if (showDebugInfo)
                             sb.AppendLine($"rule.ActionType == HideIfNotValid");
 
                         foreach (var so in toTest.ToList())
@@ -158,7 +156,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                 if (!splitIncludeShippingMethods.Any()
                                     || splitIncludeShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    if (_isDebug)
+                                    if (showDebugInfo)
                                         sb.AppendLine($"Remove -> {so.ShippingRateComputationMethodSystemName} :: {so.Name}");
                                     toTest.Remove(so);
                                 }
@@ -166,20 +164,20 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         }
                     }
 
-                    if (_isDebug)
-                        await ShowLocalizableErrorMessageAsync(sb.ToString());
+                    if (showDebugInfo)
+                        await LogIfEnabledAsync(sb.ToString());
 
                     param_id = rule.ActionType == ActionType.Continue ? rule.NextStepId : 0;
                     continue;
                 }
 
-                if (_isDebug)
-                    await ShowLocalizableErrorMessageAsync($"Validate Rule.True -> {rule.Id}");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"Validate Rule.True -> {rule.Id}");
 
                 foreach (var so in toTest.ToList())
                 {
                     var sb = new StringBuilder();
-                    if (_isDebug)
+                    if (showDebugInfo)
                         sb.AppendLine(
                             $"so = {rule.Id} - {so.ShippingRateComputationMethodSystemName}: {so.Name} - rate = {so.Rate}");
 
@@ -187,7 +185,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                     if (splitshippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName, StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        if (_isDebug) 
+                        if (showDebugInfo) 
                             sb.AppendLine($"ShippingRateComputationMethodSystemName = true");
                         validate = true;
                     }
@@ -196,12 +194,12 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                     {
                         if (splitIncludeShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
                         {
-                            if (_isDebug) 
+                            if (showDebugInfo) 
                                 sb.AppendLine($"IncludeShippingMethods = true");
                         }
                         else
                         {
-                            if (_isDebug) 
+                            if (showDebugInfo) 
                                 sb.AppendLine($"IncludeShippingMethods = false");
                             validate = false;
                         }
@@ -209,14 +207,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                     if (validate && splitExceptShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        if (_isDebug) 
+                        if (showDebugInfo) 
                             sb.AppendLine($"ExceptShippingMethods = false");
                         validate = false;
                     }
 
                     if (validate)
                     {
-                        if (_isDebug) 
+                        if (showDebugInfo) 
                             sb.AppendLine($"Subjected = true");
                         if (rule.ActionType == ActionType.HideIfValid)
                         {
@@ -227,19 +225,19 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                             if (!rule.CumulativeRates)
                                 toTest.Remove(so);
 
-                            so.Rate = GetRate(rule, so.Rate);
+                            so.Rate = CalculateRate(rule, so.Rate);
 
                             //Add within loop to preserve shipping rule order
                             subjectedOptions.Add(so);
                         }
                     }
-                    else if (_isDebug)
+                    else if (showDebugInfo)
                     {
                         sb.AppendLine($"Subjected != true");
                     }
 
-                    if (_isDebug)
-                        await ShowLocalizableErrorMessageAsync(sb.ToString());
+                    if (showDebugInfo)
+                        await LogIfEnabledAsync(sb.ToString());
                 }
 
                 if (subjectedOptions.Any())
@@ -296,7 +294,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             response.ShippingOptions = allowedshippingOptions;
 
-            if (_isDebug)
+            if (showDebugInfo)
             {
                 var sb = new StringBuilder();
                 sb.AppendLine("Found shipping option/s:");
@@ -304,7 +302,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 {
                     sb.AppendLine($"{so.ShippingRateComputationMethodSystemName} : {so.Name} : {so.Rate}");
                 }
-                await ShowLocalizableErrorMessageAsync(sb.ToString());
+                await LogIfEnabledAsync(sb.ToString());
             }
             return response;
         }

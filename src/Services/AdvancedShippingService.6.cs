@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
         /// <param name="shippingAddress">Shipping address</param>
         /// <param name="storeId">Store Id</param>
         /// <returns>True when the shipping requirements are met</returns>
-        private async Task<bool> IsRequirementMet(IEnumerable<ShippingRuleRequirement> requirements,
+        private async Task<bool> IsRequirementMet(IEnumerable<RequirementForCaching> requirements,
             GroupInteractionType groupInteractionType, IList<ShoppingCartItem> cart, Customer customer,
             Address? shippingAddress, int storeId)
         {
@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             foreach (var requirement in requirements)
             {
-                if (IsEnableLogging)
+                if (showDebugInfo)
                 {
                     if (requirement.IsGroup)
                     {
@@ -71,9 +71,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                     }
                     catch (Exception ex)
                     {
-                        if (IsEnableLogging)
+                        if (showDebugInfo)
                         {
-                            await LogDebugAsync(string.Format("- Requirement: (ExternalId: {0}, Id: {1}) has an unknown category '{2}': {3}",
+                            await LogIfEnabledAsync(string.Format("- Requirement: (ExternalId: {0}, Id: {1}) has an unknown category '{2}': {3}",
                                 requirement.ExternalId, requirement.Id, requirement.RequirementCategory, ex.Message));
                         }
 
@@ -202,7 +202,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                         if (queryValue != null)
                         {
-                            result = Satisfied(queryValue, requirement.RequirementValue, requirement.RequirementOperator);
+                            result = TestString(queryValue, requirement.RequirementValue, requirement.RequirementOperator);
                         }
                         
                         break;
@@ -245,7 +245,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                             if (total.HasValue)
                             {
-                                result = OrderTotalSatisfiesRequirement(total.Value, requirement.RequirementValue, requirement.RequirementOperator);
+                                result = TestDecimals(total.Value, requirement.RequirementValue, requirement.RequirementOperator);
                             }
 
                             queryValue = $"{total}";
@@ -288,7 +288,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                                 var checkoutAttributeValue = await _checkoutAttributeService.GetAttributeValueByIdAsync(attrValueId);
                                                 if (checkoutAttributeValue != null)
                                                 {
-                                                    result = Satisfied(checkoutAttributeValue.Name, requirement.RequirementValue,
+                                                    result = TestString(checkoutAttributeValue.Name, requirement.RequirementValue,
                                                         requirement.RequirementOperator);
                                                     
                                                     if (result != operatorValue)
@@ -300,7 +300,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                         }
                                         else
                                         {
-                                            result = Satisfied(value, requirement.RequirementValue, requirement.RequirementOperator);
+                                            result = TestString(value, requirement.RequirementValue, requirement.RequirementOperator);
                                             
                                             if (result != operatorValue)
                                             {
@@ -344,7 +344,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                     if (sa is null || sa.Id != eprId) continue;
                                     
                                     queryValue = sao.Name ?? "";
-                                    result = Satisfied(sao.Id, requirement.RequirementValue, requirement.RequirementOperator);
+                                    result = TestIntegers(sao.Id, requirement.RequirementValue, requirement.RequirementOperator);
                                     
                                     if (result != operatorValue)
                                     {
@@ -383,7 +383,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                         break;
                                 }
                             
-                                if(property != null) result = Satisfied(property, requirement.RequirementValue, requirement.RequirementOperator);
+                                if(property != null) result = TestString(property, requirement.RequirementValue, requirement.RequirementOperator);
 
                                 queryValue = property ?? "";
                             }
@@ -424,7 +424,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                                 var customerAttributeValue = await _customerAttributeService.GetAttributeValueByIdAsync(attrValueId);
                                                 if (customerAttributeValue != null)
                                                 {
-                                                    result = Satisfied(customerAttributeValue.Name, requirement.RequirementValue,
+                                                    result = TestString(customerAttributeValue.Name, requirement.RequirementValue,
                                                         requirement.RequirementOperator);
                                                     
                                                     if (result != operatorValue)
@@ -436,7 +436,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                         }
                                         else
                                         {
-                                            result = Satisfied(value, requirement.RequirementValue, requirement.RequirementOperator);
+                                            result = TestString(value, requirement.RequirementValue, requirement.RequirementOperator);
                                             
                                             if (result != operatorValue)
                                             {
@@ -462,7 +462,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                             {
                                 queryValue = null;
 
-                                if (IsEnableLogging)
+                                if (showDebugInfo)
                                 {
                                     debugSb.AppendLine($"  - Cart: {cart.Count}");
                                 }
@@ -475,7 +475,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                         continue;
                                     }
 
-                                    if (IsEnableLogging)
+                                    if (showDebugInfo)
                                     {
                                         debugSb.AppendLine($"  - Product: {prod.Id}");
                                     }
@@ -487,13 +487,13 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                             
                                             if (!productCategories.Any())
                                             {
-                                                if (IsEnableLogging)
+                                                if (showDebugInfo)
                                                 {
                                                     debugSb.AppendLine($"    - Category: Without category");
                                                 }
                                                 
                                                 queryValue = "";
-                                                result = Satisfied(queryValue, requirement.RequirementValue,
+                                                result = TestString(queryValue, requirement.RequirementValue,
                                                     requirement.RequirementOperator);
                                                 
                                                 break;
@@ -505,9 +505,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                             {
                                                 queryValue = productCategory.CategoryId.ToString();
 
-                                                result = await HasCategory(productOptionId, productCategory.CategoryId, requirement, debugSb);
+                                                result = await IsChildAsync(productOptionId, productCategory.CategoryId, requirement, debugSb);
                                                  
-                                                if (IsEnableLogging)
+                                                if (showDebugInfo)
                                                 {
                                                     debugSb.AppendLine($"    - Category: {productCategory.CategoryId}, result: {result}");
                                                 }
@@ -525,13 +525,13 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                                             if (!productManufacturers.Any())
                                             {
-                                                if (IsEnableLogging)
+                                                if (showDebugInfo)
                                                 {
                                                     debugSb.AppendLine($"    - Manufacturer: Without manufacturer");
                                                 }
                                                 
                                                 queryValue = "";
-                                                result = Satisfied(queryValue, requirement.RequirementValue,
+                                                result = TestString(queryValue, requirement.RequirementValue,
                                                     requirement.RequirementOperator);
 
                                                 break;
@@ -543,7 +543,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                             {
                                                 queryValue = productManufacturer.ManufacturerId.ToString();
 
-                                                result = Satisfied(queryValue, requirement.RequirementValue,
+                                                result = TestString(queryValue, requirement.RequirementValue,
                                                     requirement.RequirementOperator);
                                                 
                                                 if (result != operatorValue)
@@ -556,14 +556,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                         }
                                         case ProductOperators.Vendor:
                                             queryValue = prod.VendorId.ToString();
-                                            result = Satisfied(prod.VendorId, requirement.RequirementValue,
+                                            result = TestIntegers(prod.VendorId, requirement.RequirementValue,
                                                 requirement.RequirementOperator);
                                             
                                             break;
                                         case ProductOperators.Warehouse:
                                         {
                                             queryValue = (prod.UseMultipleWarehouses ? 0 : prod.WarehouseId).ToString();
-                                            result = Satisfied(
+                                            result = TestIntegers(
                                                 prod.UseMultipleWarehouses ? 0 : prod.WarehouseId,
                                                 requirement.RequirementValue, requirement.RequirementOperator);
                                             
@@ -583,7 +583,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                     }
                 }
 
-                if (IsEnableLogging)
+                if (showDebugInfo)
                 {
                     if (requirement.IsGroup)
                     {
@@ -594,7 +594,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         debugSb.AppendLine($"- Passed: {result} (Value: {queryValue})");
                     }
 
-                    await LogDebugAsync(debugSb.ToString());
+                    await LogIfEnabledAsync(debugSb.ToString());
                 }
 
                 if (result == false && groupInteractionType == GroupInteractionType.And || result == true && groupInteractionType == GroupInteractionType.Or)

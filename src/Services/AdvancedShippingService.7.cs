@@ -13,10 +13,10 @@ public partial class AdvancedShippingService : ShippingService
     private async Task LogIfEnabledAsync(string message)
     {
         // When logging is off the message is dropped and nothing is written.
-        if (!_log)
+        if (!showDebugInfo)
             return;
 
-        await _logger.LogMessageAsync(message);
+        await _zendatraLogger.LogMessageAsync(message);
     }
 
     #endregion

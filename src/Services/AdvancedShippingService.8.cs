@@ -40,15 +40,15 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
 
         if (shippingRule.StartDateTimeUtc.HasValue && DateTime.SpecifyKind(shippingRule.StartDateTimeUtc.Value, DateTimeKind.Utc).CompareTo(utcNow) > 0)
         {
-            if (_isDebug)
-                await LogAsync($"The rule(id={shippingRule.Id}) is not applicable because the current date ({shippingRule.StartDateTimeUtc}) is less than the rule period ({utcNow}).");
+            if (showDebugInfo)
+                await LogIfEnabledAsync($"The rule(id={shippingRule.Id}) is not applicable because the current date ({shippingRule.StartDateTimeUtc}) is less than the rule period ({utcNow}).");
             return false;
         }
 
         if (shippingRule.EndDateTimeUtc.HasValue && DateTime.SpecifyKind(shippingRule.EndDateTimeUtc.Value, DateTimeKind.Utc).CompareTo(utcNow) < 0)
         {
-            if (_isDebug)
-                await LogAsync($"The rule(id={shippingRule.Id}) is not applicable because current date ({shippingRule.EndDateTimeUtc}) is greater than the rule period ({utcNow}).");
+            if (showDebugInfo)
+                await LogIfEnabledAsync($"The rule(id={shippingRule.Id}) is not applicable because current date ({shippingRule.EndDateTimeUtc}) is greater than the rule period ({utcNow}).");
             return false;
         }
 
@@ -58,8 +58,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
             var targetStartTime = new DateTime(userNow.Year, userNow.Month, userNow.Day, start.Hour, start.Minute, 0, DateTimeKind.Local);
             if (DateTime.SpecifyKind(targetStartTime, DateTimeKind.Local).CompareTo(userNow) > 0)
             {
-                if (_isDebug)
-                    await LogAsync($"The rule {shippingRule.Name} (id={shippingRule.Id}) is not applicable because the start time ({targetStartTime:HH:mm:ss}) does not fit the current time ({userNow:HH:mm:ss}). Start time: {targetStartTime}, current time: {userNow}.");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"The rule {shippingRule.Name} (id={shippingRule.Id}) is not applicable because the start time ({targetStartTime:HH:mm:ss}) does not fit the current time ({userNow:HH:mm:ss}). Start time: {targetStartTime}, current time: {userNow}.");
                 return false;
             }
         }
@@ -70,8 +70,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
             var targetEndTime = new DateTime(userNow.Year, userNow.Month, userNow.Day, end.Hour, end.Minute, 0, DateTimeKind.Local);
             if (DateTime.SpecifyKind(targetEndTime, DateTimeKind.Local).CompareTo(userNow) < 0)
             {
-                if (_isDebug)
-                    await LogAsync($"The rule {shippingRule.Name} (id={shippingRule.Id}) is not applicable because the end time ({targetEndTime:HH:mm:ss}) does not fit the current time ({userNow:HH:mm:ss}). End time: {targetEndTime}, current time: {userNow}.");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"The rule {shippingRule.Name} (id={shippingRule.Id}) is not applicable because the end time ({targetEndTime:HH:mm:ss}) does not fit the current time ({userNow:HH:mm:ss}). End time: {targetEndTime}, current time: {userNow}.");
                 return false;
             }
         }
@@ -81,8 +81,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
             var day = (int)utcNow.DayOfWeek;
             if (!shippingRule.DaysOfWeek.Split(',', StringSplitOptions.RemoveEmptyEntries).Contains(day.ToString()))
             {
-                if (_isDebug)
-                    await LogAsync($"The rule ({shippingRule.Id}) is not applicable because current day of the week ({day}) not included in rule ({shippingRule.DaysOfWeek}).");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because current day of the week ({day}) not included in rule ({shippingRule.DaysOfWeek}).");
                 return false;
             }
         }
@@ -101,8 +101,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
 
             if (!isValid)
             {
-                if (_isDebug)
-                    await LogAsync($"The rule ({shippingRule.Id}) is not applicable because it is not valid for the current store.");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because it is not valid for the current store.");
                 return false;
             }
         }
@@ -111,7 +111,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
         {
             var customerRoles = await _customerService.GetCustomerRolesAsync(customer, showHidden: true);
 
-            if (_isDebug)
+            if (showDebugInfo)
             {
                 StringBuilder log = new();
                 log.AppendLine($"Shipping rule(id={shippingRule.Id}) customer roles ids:");
@@ -129,7 +129,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                     log.AppendLine($"{customerRole.Id},{customerRole.Name},{customerRole.SystemName}");
                 }
 
-                await LogAsync(log.ToString());
+                await LogIfEnabledAsync(log.ToString());
             }
 
             bool isValid = false;
@@ -150,14 +150,14 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
 
             if (!isValid)
             {
-                if (_isDebug)
-                    await LogAsync($"The rule ({shippingRule.Id}) is not applicable due to customer roles and rule settings.");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable due to customer roles and rule settings.");
                 return false;
             }
         }
 
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_CouponCode_CacheKey, shippingRule.Id);
-        var requireCouponCodes = await _staticCacheManager.GetAsync(cacheKey, async () => await _shippingRuleService.GetCouponCodesAsync(shippingRule));
+        var cacheKey = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_CouponCode_CacheKey, shippingRule.Id);
+        var requireCouponCodes = await _cacheManager.GetAsync(cacheKey, async () => await _shippingRulesService.GetCouponCodesByShippingRuleIdAsync(shippingRule.Id));
         if (requireCouponCodes.Any())
         {
             var enteredCoupons = await _customerService.ParseAppliedDiscountCouponCodesAsync(customer);
@@ -165,8 +165,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
             {
                 if (enteredCoupons.Any(c => c.Equals(couponCode.CouponCode, StringComparison.InvariantCultureIgnoreCase)))
                 {
-                    if (_isDebug)
-                        await LogAsync($"The rule ({shippingRule.Id}) is not applicable because the entered coupon code ({couponCode.CouponCode}) has been excluded. entered coupon codes:{string.Join(',', enteredCoupons)}.");
+                    if (showDebugInfo)
+                        await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the entered coupon code ({couponCode.CouponCode}) has been excluded. entered coupon codes:{string.Join(',', enteredCoupons)}.");
                     return false;
                 }
             }
@@ -185,23 +185,23 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
 
                 if (!isValid)
                 {
-                    if (_isDebug)
-                        await LogAsync($"The rule ({shippingRule.Id}) is not applicable because the coupon code has not been entered. entered coupon codes:{string.Join(',', enteredCoupons)}.");
+                    if (showDebugInfo)
+                        await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the coupon code has not been entered. entered coupon codes:{string.Join(',', enteredCoupons)}.");
                     return false;
                 }
             }
         }
 
-        cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_Product_CacheKey, shippingRule.Id);
-        var shippingRuleProducts = await _staticCacheManager.GetAsync(cacheKey, async () => await _shippingRuleService.GetShippingRuleProductsAsync(shippingRule));
+        cacheKey = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_Product_CacheKey, shippingRule.Id);
+        var shippingRuleProducts = await _cacheManager.GetAsync(cacheKey, async () => await _shippingRulesService.GetShippingRuleProductsByShippingRuleIdAsync(shippingRule.Id));
         if (shippingRuleProducts.Any())
         {
             foreach (var cartItem in cart)
             {
                 if (!shippingRuleProducts.Any(c => c.ProductId == cartItem.ProductId))
                 {
-                    if (_isDebug)
-                        await LogAsync($"The rule ({shippingRule.Id}) is not applicable because the specified product not included in cart products. productId={cartItem.ProductId}");
+                    if (showDebugInfo)
+                        await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the specified product not included in cart products. productId={cartItem.ProductId}");
                     return false;
                 }
 
@@ -223,8 +223,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
 
                 if (!isValid)
                 {
-                    if (_isDebug)
-                        await LogAsync($"The rule ({shippingRule.Id}) is not applicable due to incorrect selection of product attributes. productId={cartItem.ProductId}");
+                    if (showDebugInfo)
+                        await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable due to incorrect selection of product attributes. productId={cartItem.ProductId}");
                     return false;
                 }
             }
@@ -245,7 +245,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                     totalWeight += await GetTotalWeightAsync(shippingOptionRequest, ignoreFreeShippedItems: true);
                 }
 
-                if (_isDebug)
+                if (showDebugInfo)
                 {
                     log.AppendLine("The cart weights are as follows:");
                     foreach (var cartItem in cart)
@@ -266,20 +266,20 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
 
                 if (shippingRule.WeightFrom.HasValue && totalWeight < shippingRule.WeightFrom.Value)
                 {
-                    if (_isDebug)
+                    if (showDebugInfo)
                     {
                         log.AppendLine($"The rule ({shippingRule.Id}) is not applicable because the weight ({totalWeight}) is less than the WeightFrom ({shippingRule.WeightFrom}) requirement.");
-                        await LogAsync(log.ToString());
+                        await LogIfEnabledAsync(log.ToString());
                     }
                     return false;
                 }
 
                 if (shippingRule.WeightTo.HasValue && totalWeight > shippingRule.WeightTo.Value)
                 {
-                    if (_isDebug)
+                    if (showDebugInfo)
                     {
                         log.AppendLine($"The rule ({shippingRule.Id}) is not applicable because the weight ({totalWeight}) is greater than the WeightTo ({shippingRule.WeightTo}) requirement.");
-                        await LogAsync(log.ToString());
+                        await LogIfEnabledAsync(log.ToString());
                     }
                     return false;
                 }
@@ -301,7 +301,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                         if (product is null || product.IsFreeShipping)
                             continue;
 
-                        if (!await IsDimensionsValid(shippingRule, product.Width, product.Length, product.Height))
+                        if (!await IsRuleValidByDimensionsAsync(shippingRule, product.Width, product.Length, product.Height))
                             return false;
                     }
                 }
@@ -315,7 +315,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                         totalLength += dimensions.length;
                     }
 
-                    if (!await IsDimensionsValid(shippingRule, totalWidth, totalLength, totalHeight))
+                    if (!await IsRuleValidByDimensionsAsync(shippingRule, totalWidth, totalLength, totalHeight))
                         return false;
                 }
             }
@@ -325,19 +325,19 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
         if (shippingRule.OrderSubTotalFrom > decimal.Zero || shippingRule.OrderSubTotalTo > decimal.Zero)
         {
             orderTotalCalculationService = EngineContext.Current.Resolve<IOrderTotalCalculationService>();
-            var includingTax = await _taxService.GetTaxDisplayTypeAsync() == TaxDisplayType.IncludingTax && !_taxSettings.ForceTaxExclusionFromOrderSubtotal;
+            var includingTax = await EngineContext.Current.Resolve<Nop.Services.Tax.ITaxService>().GetTaxDisplayTypeAsync() == TaxDisplayType.IncludingTax && !_taxSettings.ForceTaxExclusionFromOrderSubtotal;
             var (_, _, _, subTotalWithDiscount, _) = await orderTotalCalculationService.GetShoppingCartSubTotalAsync(cart, includingTax);
             if (shippingRule.OrderSubTotalFrom > decimal.Zero && subTotalWithDiscount < shippingRule.OrderSubTotalFrom)
             {
-                if (_isDebug)
-                    await LogAsync($"The rule ({shippingRule.Id}) is not applicable because the subtotal score ({subTotalWithDiscount}) is less than the OrderSubTotalFrom ({shippingRule.OrderSubTotalFrom}) requirement.");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the subtotal score ({subTotalWithDiscount}) is less than the OrderSubTotalFrom ({shippingRule.OrderSubTotalFrom}) requirement.");
                 return false;
             }
 
             if (shippingRule.OrderSubTotalTo > decimal.Zero && subTotalWithDiscount > shippingRule.OrderSubTotalTo)
             {
-                if (_isDebug)
-                    await LogAsync($"The rule ({shippingRule.Id}) is not applicable because the subtotal score ({subTotalWithDiscount}) is greater than the OrderSubTotalTo ({shippingRule.OrderSubTotalTo}) requirement.");
+                if (showDebugInfo)
+                    await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the subtotal score ({subTotalWithDiscount}) is greater than the OrderSubTotalTo ({shippingRule.OrderSubTotalTo}) requirement.");
                 return false;
             }
         }
@@ -364,8 +364,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                     return res;
                 }))
                 {
-                    if (_isDebug)
-                        await LogAsync($"The rule ({shippingRule.Id}) is not applicable because the current coupon code ({string.Join(',', discounts)}) does not exist in the specified ID ({shippingRule.DiscountIdsApply}).");
+                    if (showDebugInfo)
+                        await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the current coupon code ({string.Join(',', discounts)}) does not exist in the specified ID ({shippingRule.DiscountIdsApply}).");
                     return false;
                 }
 
@@ -376,8 +376,8 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                     {
                         if (ids.Any(d => d.Equals(discountForCaching.Id.ToString())))
                         {
-                            if (_isDebug)
-                                await LogAsync($"The rule ({shippingRule.Id}) is not applicable because the current coupon code ({discountForCaching.Id}) exists in the specified ID ({shippingRule.DiscountIdsSkip}).");
+                            if (showDebugInfo)
+                                await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the current coupon code ({discountForCaching.Id}) exists in the specified ID ({shippingRule.DiscountIdsSkip}).");
                             return false;
                         }
                     }
@@ -385,16 +385,16 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
             }
         }
 
-        cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_Requirements_CacheKey, shippingRule.Id);
-        var requirements = await _staticCacheManager.GetAsync(cacheKey, async () => await _shippingRuleService.GetShippingRuleRequirementsAsync(shippingRule));
+        cacheKey = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_Requirements_CacheKey, shippingRule.Id);
+        var requirements = await _cacheManager.GetAsync(cacheKey, async () => await GetRequirementsForCachingAsync(await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(shippingRule.Id, true)));
         var group = requirements.FirstOrDefault(r => r.RequirementCategory.Equals("ShippingRules.Requirements.Group"));
         if (group is null || (group.IsGroup && !group.ChildRequirements.Any()) || group.InteractionType == null)
         {
-            if (_isDebug)
-                await LogAsync($"The rule (id={shippingRule.Id}) is not valid because missing requirements, the first requirement must be a shipping requirement in a group or default rule.");
+            if (showDebugInfo)
+                await LogIfEnabledAsync($"The rule (id={shippingRule.Id}) is not valid because missing requirements, the first requirement must be a shipping requirement in a group or default rule.");
             return true;
         }
 
-        return await IsGroupValidAsync(requirements, group.InteractionType.Value, cart, customer, shippingAddress, storeId);
+        return await IsRequirementMet(requirements, group.InteractionType.Value, cart, customer, shippingAddress, storeId);
     }
 }

@@ -22,13 +22,11 @@ using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
-using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
 using Nop.Services.Shipping.Pickup;
 using Nop.Services.Stores;
-using Nop.Web.Framework.Components;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -145,6 +143,11 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             leftString = leftString?.ToLower() ?? "";
             rightString = rightString?.ToLower() ?? "";
 
+            if (filterOperator?.EndsWith("OrUndefined") == true && string.IsNullOrEmpty(leftString))
+                return true;
+
+            filterOperator = GetFilterOperator(filterOperator);
+
             if (string.IsNullOrWhiteSpace(filterOperator))
                 return false;
 
@@ -232,6 +235,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (!decimal.TryParse(rightString, out var rightDecimal))
                 return false;
 
+            filterOperator = GetFilterOperator(filterOperator);
+
             if (filterOperator == "Equals")
                 return leftDecimal == rightDecimal;
 
@@ -273,6 +278,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
         {
             if (string.IsNullOrWhiteSpace(filterOperator))
                 return false;
+
+            filterOperator = GetFilterOperator(filterOperator);
 
             if (filterOperator == "Equals")
                 return leftInt == rightInt;
@@ -328,6 +335,26 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
             return TestIntegers(leftInt, rightInt, filterOperator);
         }
+
+        /// <summary>
+        /// Gets the name under which the Test methods know an operator that the admin stores
+        /// </summary>
+        private static string GetFilterOperator(string requirementOperator) => requirementOperator?.Replace("OrUndefined", "") switch
+        {
+            "Equal" => "Equals",
+            "NotEqual" => "NotEquals",
+            var filterOperator => filterOperator
+        };
+
+        /// <summary>
+        /// Checks whether the operator asks that no value matches
+        /// </summary>
+        private static bool IsNotEqualOperator(string requirementOperator) => requirementOperator == "NotEqual";
+
+        /// <summary>
+        /// Checks whether every category must meet the operator
+        /// </summary>
+        private static bool IsRequireAll(string requirementOperator) => IsNotEqualOperator(requirementOperator);
 
         /// <summary>
         /// Checks whether is a date property
@@ -513,6 +540,20 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 RequirementValue = requirement.RequirementValue,
                 ForAllCart = requirement.ForAllCart
             };
+
+            return result;
+        }
+
+        /// <summary>
+        /// Gets cached requirements
+        /// </summary>
+        /// <param name="requirements">Requirements</param>
+        /// <returns>Cached requirements</returns>
+        private async Task<IList<RequirementForCaching>> GetRequirementsForCachingAsync(IEnumerable<ShippingRuleRequirement> requirements)
+        {
+            var result = new List<RequirementForCaching>();
+            foreach (var requirement in requirements)
+                result.Add(await GetRequirementForCachingAsync(requirement));
 
             return result;
         }

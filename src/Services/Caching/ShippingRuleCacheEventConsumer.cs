@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using MelveVo.Plugin.Shipping.ShippingRules.Domain;
+using MelveVo.Plugin.Shipping.ShippingRules.Infrastructure.Cache;
 using Nop.Services.Caching;
 
 namespace MelveVo.Plugin.Shipping.ShippingRules.Services.Caching;
@@ -16,6 +17,6 @@ public class ShippingRuleCacheEventConsumer : CacheEventConsumer<ShippingRule>
     /// <param name="entity">The entity.</param>
     protected override async Task ClearCacheAsync(ShippingRule entity)
     {
-        await RemoveByPrefixAsync(ShippingRulesModelCacheDefaults.ShippingRuleListPrefixCacheKey);
+        await RemoveByPrefixAsync(ModelCacheEventConsumer.ShippingRules_Pattern_PrefixCacheKey);
     }
 }

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using MelveVo.Plugin.Shipping.ShippingRules.Domain;
+using MelveVo.Plugin.Shipping.ShippingRules.Infrastructure.Cache;
 using Nop.Services.Caching;
 namespace MelveVo.Plugin.Shipping.ShippingRules.Services.Caching;
 
@@ -15,6 +16,6 @@ public class ShippingRuleCouponCodeCacheEventConsumer : CacheEventConsumer<Shipp
     /// <param name="entity">The entity.</param>
     protected override async Task ClearCacheAsync(ShippingRuleCouponCode entity)
     {
-        await RemoveByPrefixAsync(ShippingRulesModelCacheDefaults.ShippingRuleCouponCodeListPrefixCacheKey);
+        await RemoveByPrefixAsync(ModelCacheEventConsumer.ShippingRules_Pattern_PrefixCacheKey);
     }
 }

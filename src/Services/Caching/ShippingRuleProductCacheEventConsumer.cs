@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using MelveVo.Plugin.Shipping.ShippingRules.Domain;
+using MelveVo.Plugin.Shipping.ShippingRules.Infrastructure.Cache;
 using Nop.Services.Caching;
 
 namespace MelveVo.Plugin.Shipping.ShippingRules.Services.Caching;
@@ -16,6 +17,6 @@ public class ShippingRuleProductCacheEventConsumer : CacheEventConsumer<Shipping
     /// <param name="entity">The entity.</param>
     protected override async Task ClearCacheAsync(ShippingRuleProduct entity)
     {
-        await RemoveByPrefixAsync(ShippingRulesModelCacheDefaults.ShippingRuleProductListPrefixCacheKey);
+        await RemoveByPrefixAsync(ModelCacheEventConsumer.ShippingRules_Pattern_PrefixCacheKey);
     }
 }

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using MelveVo.Plugin.Shipping.ShippingRules.Domain;
+using MelveVo.Plugin.Shipping.ShippingRules.Infrastructure.Cache;
 using Nop.Services.Caching;
 
 namespace MelveVo.Plugin.Shipping.ShippingRules.Services.Caching;
@@ -16,6 +17,6 @@ public class ShippingRuleRequirementCacheEventConsumer : CacheEventConsumer<Ship
     /// <param name="entity">The entity.</param>
     protected override async Task ClearCacheAsync(ShippingRuleRequirement entity)
     {
-        await RemoveByPrefixAsync(ShippingRulesModelCacheDefaults.ShippingRuleRequirementListPrefixCacheKey);
+        await RemoveByPrefixAsync(ModelCacheEventConsumer.ShippingRules_Pattern_PrefixCacheKey);
     }
 }

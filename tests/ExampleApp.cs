@@ -1,0 +1,38 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+using Nop.Web.Framework.Infrastructure.Extensions;
+
+namespace Tests;
+
+/// <summary>The example program on a fresh temporary database.</summary>
+public class ExampleApp : WebApplicationFactory<Program>
+{
+    public const int CustomerId = 2;
+
+    public string DatabasePath { get; } = Path.Combine(Path.GetTempPath(), $"shipping-rules-{Guid.NewGuid():N}.db");
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.UseSetting("ConnectionStrings:Default", $"Data Source={DatabasePath}");
+
+    /// <summary>Runs code against the host's services, in a scope of its own.</summary>
+    public async Task<T> RunAsync<T>(Func<IServiceProvider, Task<T>> task)
+    {
+        T result = default;
+        await Services.RunInScopeAsync(async services => result = await task(services));
+        return result;
+    }
+
+    public Task RunAsync(Func<IServiceProvider, Task> task) => RunAsync(async services => { await task(services); return 0; });
+
+    public async Task<JsonElement> GetJsonAsync(string url) => await CreateClient().GetFromJsonAsync<JsonElement>(url);
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        SqliteConnection.ClearAllPools();
+        File.Delete(DatabasePath);
+    }
+}
