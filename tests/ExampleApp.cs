@@ -8,11 +8,11 @@ using Nop.Web.Framework.Infrastructure.Extensions;
 namespace Tests;
 
 /// <summary>The example program on a fresh temporary database.</summary>
-public class ExampleApp : WebApplicationFactory<Program>
+public class ExampleApp(string databasePath = null) : WebApplicationFactory<Program>
 {
     public const int CustomerId = 2;
 
-    public string DatabasePath { get; } = Path.Combine(Path.GetTempPath(), $"shipping-rules-{Guid.NewGuid():N}.db");
+    public string DatabasePath { get; } = databasePath ?? Path.Combine(Path.GetTempPath(), $"shipping-rules-{Guid.NewGuid():N}.db");
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.UseSetting("ConnectionStrings:Default", $"Data Source={DatabasePath}");

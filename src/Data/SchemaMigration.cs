@@ -48,8 +48,8 @@ public class SchemaMigration : Migration
             Delete.Table("ShippingRule_Product_Mapping");
 
         //ShippingRuleCouponCode
-        if (Schema.Table("ShippingRule_CouponCode").Column("Id").Exists())
-            Delete.Table("ShippingRule_CouponCode");
+        if (Schema.Table("ShippingRule_CouponCode_Mapping").Column("Id").Exists())
+            Delete.Table("ShippingRule_CouponCode_Mapping");
 
         //ShippingRuleRequirement
         if (Schema.Table("ShippingRule_Requirement").Column("Id").Exists())
