@@ -64,6 +64,7 @@ public static class InstallLocaleResources
         ["Admin.MelveVo.ShippingRules.ShippingRule.Fields.WidthFrom"] = "Width from",
         ["Admin.MelveVo.ShippingRules.ShippingRule.Fields.WidthTo"] = "Width to",
         ["Admin.MelveVo.ShippingRules.ShippingRulesSettings.Enabled"] = "Enabled",
+        ["Admin.MelveVo.ShippingRules.ShippingRulesSettings.Saved"] = "The settings have been saved.",
         ["Admin.MelveVo.ShippingRules.ShippingRulesSettings.SerialNumber"] = "Licence key",
         ["Admin.MelveVo.ShippingRules.ShippingRulesSettings.StoreUrl"] = "Store URL",
         ["Admin.MelveVo.ShippingRules.ShippingRulesSettings.showDebugInfo"] = "Write debug information to the log",

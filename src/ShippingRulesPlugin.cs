@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules
         /// </summary>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}Admin/ShippingRules/Configure";
+            return $"{_webHelper.GetStoreLocation()}Admin/ShippingRulesAdmin/Configure";
         }
 
         /// <summary>

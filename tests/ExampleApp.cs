@@ -29,10 +29,29 @@ public class ExampleApp(string databasePath = null) : WebApplicationFactory<Prog
 
     public async Task<JsonElement> GetJsonAsync(string url) => await CreateClient().GetFromJsonAsync<JsonElement>(url);
 
+    public async Task<HttpResponseMessage> PostAsync(string url, params (string Name, object Value)[] fields)
+    {
+        var form = new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Name, Convert.ToString(f.Value, System.Globalization.CultureInfo.InvariantCulture))));
+        var response = await CreateClient().PostAsync(url, form);
+        response.EnsureSuccessStatusCode();
+        return response;
+    }
+
+    public async Task<JsonElement> PostJsonAsync(string url, params (string Name, object Value)[] fields) =>
+        await (await PostAsync(url, fields)).Content.ReadFromJsonAsync<JsonElement>();
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
         SqliteConnection.ClearAllPools();
         File.Delete(DatabasePath);
     }
+}
+
+/// <summary>A test on a fresh example program of its own.</summary>
+public abstract class AppTest : IDisposable
+{
+    protected ExampleApp App { get; } = new();
+
+    public void Dispose() => App.Dispose();
 }

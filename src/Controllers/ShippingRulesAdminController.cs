@@ -11,9 +11,11 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
+using Nop.Core.Infrastructure;
 using Nop.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
+using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
@@ -179,6 +181,41 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
                 url += string.Format("&requirementId={0}", requirementId.Value);
 
             return url;
+        }
+
+        #endregion
+
+        #region Configuration
+
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
+        public async Task<IActionResult> Configure()
+        {
+            var model = new ShippingRulesSettingsModel
+            {
+                Enabled = _shippingRulesSettings.Enabled,
+                showDebugInfo = _shippingRulesSettings.showDebugInfo,
+                SerialNumber = _shippingRulesSettings.SerialNumber,
+                StoreUrl = _webHelper.GetStoreLocation(),
+                LicenseStatus = await _versionService.GetLicenseStatusAsync()
+            };
+
+            await DisplayLicenceWarning();
+
+            return View(GetViewPath("Configure"), model);
+        }
+
+        [HttpPost]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SHIPPING_SETTINGS)]
+        public async Task<IActionResult> Configure(ShippingRulesSettingsModel model)
+        {
+            _shippingRulesSettings.Enabled = model.Enabled;
+            _shippingRulesSettings.showDebugInfo = model.showDebugInfo;
+            _shippingRulesSettings.SerialNumber = model.SerialNumber;
+            await EngineContext.Current.Resolve<ISettingService>().SaveSettingAsync(_shippingRulesSettings);
+
+            SuccessNotification(await _localizationService.GetResourceAsync("Admin.MelveVo.ShippingRules.ShippingRulesSettings.Saved"));
+
+            return RedirectToAction("Configure");
         }
 
         #endregion

@@ -67,7 +67,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         var ruleMenuItem = new AdminMenuItem()
         {
             Title = await _localizationService.GetResourceAsync("ZENDATRA.Plugin.Shipping.ShippingRule"),
-            Url = "/Admin/ProductShippingRules/Create/",
+            Url = "/Admin/ShippingRulesAdmin/Create/",
             Visible = true,
             SystemName = "Plgin.Shipping.ShippingRule.New",
             IconClass = "far fa-circle"
@@ -78,7 +78,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         var couponCodeItem = new AdminMenuItem()
         {
             Title = await _localizationService.GetResourceAsync("ShippingRules.Common.CouponCode.Menu"),
-            Url = "/Admin/PromoCouponCode/List/",
+            Url = "/Admin/ShippingRulesAdmin/List/",
             Visible = true,
             SystemName = "Plgin.Shipping.ShippingRule.CouponCode",
             IconClass = "far fa-circle"
