@@ -3,6 +3,8 @@
 using Example;
 using MelveVo.Plugin.Shipping.ShippingRules;
 using Nop.Core;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
 using Nop.Services.Customers;
@@ -18,20 +20,20 @@ builder.Services.AddScoped<IPickupPointProvider, ExamplePickupProvider>();
 var app = builder.Build();
 await app.StartNopHostAsync(ExampleStore.SeedAsync);
 app.MapGet("/", () => Results.Redirect("/Admin"));
-app.MapGet("/checkout/shipping-options", async (int customerId, string items, IServiceProvider services) =>
-{
-    var (customer, cart) = await CheckoutAsync(services, customerId, items);
-    if (customer == null)
-        return Results.NotFound();
-    var address = await services.GetRequiredService<ICustomerService>().GetCustomerShippingAddressAsync(customer);
-    return Results.Json(await services.GetRequiredService<IShippingService>().GetShippingOptionsAsync(cart, address, customer, storeId: cart[0].StoreId));
-});
+app.MapGet("/checkout/shipping-options", (int customerId, string items, IServiceProvider services) => CheckoutAsync(services, customerId, items,
+    (shippingService, cart, address, customer) => shippingService.GetShippingOptionsAsync(cart, address, customer, storeId: cart[0].StoreId)));
+app.MapGet("/checkout/pickup-points", (int customerId, string items, IServiceProvider services) => CheckoutAsync(services, customerId, items,
+    (shippingService, cart, address, customer) => shippingService.GetPickupPointsAsync(cart, address, customer, storeId: cart[0].StoreId)));
 app.Run();
 
 // items: productId:quantity[:attributeValueId;attributeValueId...], comma-separated
-static async Task<(Nop.Core.Domain.Customers.Customer, List<ShoppingCartItem>)> CheckoutAsync(IServiceProvider services, int customerId, string items)
+static async Task<IResult> CheckoutAsync<T>(IServiceProvider services, int customerId, string items,
+    Func<IShippingService, List<ShoppingCartItem>, Address, Customer, Task<T>> askShippingService)
 {
-    var customer = await services.GetRequiredService<ICustomerService>().GetCustomerByIdAsync(customerId);
+    var customerService = services.GetRequiredService<ICustomerService>();
+    var customer = await customerService.GetCustomerByIdAsync(customerId);
+    if (customer == null)
+        return Results.NotFound();
     var storeId = (await services.GetRequiredService<IStoreContext>().GetCurrentStoreAsync()).Id;
     var attributeService = services.GetRequiredService<IProductAttributeService>();
     var cart = new List<ShoppingCartItem>();
@@ -45,7 +47,8 @@ static async Task<(Nop.Core.Domain.Customers.Customer, List<ShoppingCartItem>)> 
                 cartItem.AttributesXml = services.GetRequiredService<IProductAttributeParser>().AddProductAttribute(cartItem.AttributesXml, mapping, value.Id.ToString());
         cart.Add(cartItem);
     }
-    return (customer, cart);
+    var address = await customerService.GetCustomerShippingAddressAsync(customer);
+    return Results.Json(await askShippingService(services.GetRequiredService<IShippingService>(), cart, address, customer));
 }
 
 public partial class Program;

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services;
 /// </summary>
 public partial class AdvancedShippingService : ShippingService
 {
-    public new async Task<GetPickupPointsResponse> GetPickupPointsAsync(IList<ShoppingCartItem> cart, 
+    public override async Task<GetPickupPointsResponse> GetPickupPointsAsync(IList<ShoppingCartItem> cart, 
         Address address, Customer customer = null, string providerSystemName = null, int storeId = 0)
     {
         var response = await base.GetPickupPointsAsync(cart, address, customer, providerSystemName, storeId);

@@ -222,7 +222,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                 case OrderTotalOperators.OrderSubTotal when cart.Any():
                                 {
                                     var orderTotalCalculationService = EngineContext.Current.Resolve<IOrderTotalCalculationService>();
-                                    (_, _, var subTotalWithDiscount, _, _) = await orderTotalCalculationService.GetShoppingCartSubTotalAsync(cart, true);
+                                    (_, _, _, var subTotalWithDiscount, _) = await orderTotalCalculationService.GetShoppingCartSubTotalAsync(cart, true);
                                     total = subTotalWithDiscount;
                                     break;
                                 }

@@ -387,7 +387,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
 
         cacheKey = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShippingRule_Requirements_CacheKey, shippingRule.Id);
         var requirements = await _cacheManager.GetAsync(cacheKey, async () => await GetRequirementsForCachingAsync(await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(shippingRule.Id, true)));
-        var group = requirements.FirstOrDefault(r => r.RequirementCategory.Equals("ShippingRules.Requirements.Group"));
+        var group = requirements.FirstOrDefault(r => r.RequirementCategory.Equals(RequirementCategory.DefaultRequirementGroup.ToString()));
         if (group is null || (group.IsGroup && !group.ChildRequirements.Any()) || group.InteractionType == null)
         {
             if (showDebugInfo)

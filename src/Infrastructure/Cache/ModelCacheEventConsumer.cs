@@ -24,13 +24,13 @@ public class ModelCacheEventConsumer
     public static readonly CacheKey ShippingRule_All_CacheKey = new CacheKey(ShippingRules_Pattern_PrefixCacheKey + "all-All",
            ShippingRules_Pattern_PrefixCacheKey);
 
-    public static readonly CacheKey ShippingRule_CouponCode_CacheKey = new CacheKey(ShippingRules_Pattern_PrefixCacheKey + "couponCode-All",
+    public static readonly CacheKey ShippingRule_CouponCode_CacheKey = new CacheKey(ShippingRules_Pattern_PrefixCacheKey + "couponCode-{0}",
            ShippingRules_Pattern_PrefixCacheKey);
 
-    public static readonly CacheKey ShippingRule_Requirements_CacheKey = new CacheKey(ShippingRules_Pattern_PrefixCacheKey + "requirements-All",
+    public static readonly CacheKey ShippingRule_Requirements_CacheKey = new CacheKey(ShippingRules_Pattern_PrefixCacheKey + "requirements-{0}",
         ShippingRules_Pattern_PrefixCacheKey);
 
-    public static readonly CacheKey ShippingRule_Product_CacheKey = new CacheKey(ShippingRules_Pattern_PrefixCacheKey + "product-all",
+    public static readonly CacheKey ShippingRule_Product_CacheKey = new CacheKey(ShippingRules_Pattern_PrefixCacheKey + "product-{0}",
         ShippingRules_Pattern_PrefixCacheKey);
 
     #endregion Fields
