@@ -21,9 +21,9 @@ var app = builder.Build();
 await app.StartNopHostAsync(ExampleStore.SeedAsync);
 app.MapGet("/", () => Results.Redirect("/Admin"));
 app.MapGet("/checkout/shipping-options", (int customerId, string items, IServiceProvider services) => CheckoutAsync(services, customerId, items,
-    (shippingService, cart, address, customer) => shippingService.GetShippingOptionsAsync(cart, address, customer, storeId: cart[0].StoreId)));
+    (shippingService, cart, address, customer) => shippingService.GetShippingOptionsAsync(cart, address, customer)));
 app.MapGet("/checkout/pickup-points", (int customerId, string items, IServiceProvider services) => CheckoutAsync(services, customerId, items,
-    (shippingService, cart, address, customer) => shippingService.GetPickupPointsAsync(cart, address, customer, storeId: cart[0].StoreId)));
+    (shippingService, cart, address, customer) => shippingService.GetPickupPointsAsync(cart, address, customer)));
 app.Run();
 
 // items: productId:quantity[:attributeValueId;attributeValueId...], comma-separated
