@@ -36,6 +36,7 @@ static async Task<IResult> CheckoutAsync<T>(IServiceProvider services, int custo
         return Results.NotFound();
     var storeId = (await services.GetRequiredService<IStoreContext>().GetCurrentStoreAsync()).Id;
     var attributeService = services.GetRequiredService<IProductAttributeService>();
+    var attributeParser = services.GetRequiredService<IProductAttributeParser>();
     var cart = new List<ShoppingCartItem>();
     foreach (var item in items.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
     {
@@ -44,7 +45,7 @@ static async Task<IResult> CheckoutAsync<T>(IServiceProvider services, int custo
         var valueIds = parts.Length > 2 ? parts[2].Split(';').Select(int.Parse).ToList() : [];
         foreach (var mapping in await attributeService.GetProductAttributeMappingsByProductIdAsync(cartItem.ProductId))
             foreach (var value in (await attributeService.GetProductAttributeValuesAsync(mapping.Id)).Where(v => valueIds.Contains(v.Id)))
-                cartItem.AttributesXml = services.GetRequiredService<IProductAttributeParser>().AddProductAttribute(cartItem.AttributesXml, mapping, value.Id.ToString());
+                cartItem.AttributesXml = attributeParser.AddProductAttribute(cartItem.AttributesXml, mapping, value.Id.ToString());
         cart.Add(cartItem);
     }
     var address = await customerService.GetCustomerShippingAddressAsync(customer);

@@ -8,8 +8,7 @@ namespace Nop.Core.Domain.Attributes
         public int DisplayOrder { get; set; }
         public int AttributeControlTypeId { get; set; }
         public Catalog.AttributeControlType AttributeControlType { get => (Catalog.AttributeControlType)AttributeControlTypeId; set => AttributeControlTypeId = (int)value; }
-        public bool ShouldHaveValues => AttributeControlType is not (Catalog.AttributeControlType.TextBox
-            or Catalog.AttributeControlType.MultilineTextbox or Catalog.AttributeControlType.Datepicker);
+        public bool ShouldHaveValues => Catalog.AttributeControlTypeExtensions.HasValues(AttributeControlType);
     }
 
     public abstract class BaseAttributeValue : BaseEntity
@@ -25,6 +24,13 @@ namespace Nop.Core.Domain.Catalog
     {
         DropdownList = 1, RadioList = 2, Checkboxes = 3, TextBox = 4, MultilineTextbox = 10, Datepicker = 20,
         ColorSquares = 40, ImageSquares = 45, ReadonlyCheckboxes = 50
+    }
+
+    public static class AttributeControlTypeExtensions
+    {
+        /// <summary>Whether the control picks among predefined values (unlike text boxes and date pickers).</summary>
+        public static bool HasValues(this AttributeControlType type) =>
+            type is not (AttributeControlType.TextBox or AttributeControlType.MultilineTextbox or AttributeControlType.Datepicker);
     }
 
     public enum ProductType { SimpleProduct = 5, GroupedProduct = 10 }

@@ -138,8 +138,7 @@ namespace Nop.Services.Catalog
 
     public static class ProductAttributeMappingExtensions
     {
-        public static bool ShouldHaveValues(this ProductAttributeMapping mapping) => mapping.AttributeControlType is not
-            (AttributeControlType.TextBox or AttributeControlType.MultilineTextbox or AttributeControlType.Datepicker);
+        public static bool ShouldHaveValues(this ProductAttributeMapping mapping) => mapping.AttributeControlType.HasValues();
 
         /// <summary>The stand-in has no attribute conditions, so every attribute can be combined.</summary>
         public static bool IsNonCombinable(this ProductAttributeMapping mapping) => false;

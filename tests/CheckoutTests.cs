@@ -19,12 +19,7 @@ public class CheckoutTests : AppTest
 {
     private Task SetSettingAsync(string key, object value) => App.RunAsync(services => services.GetRequiredService<ISettingService>().SetSettingAsync(key, value));
 
-    private Task<IShippingRulesService> RulesAsync(Func<IShippingRulesService, Task> task) => App.RunAsync(async services =>
-    {
-        var rulesService = services.GetRequiredService<IShippingRulesService>();
-        await task(rulesService);
-        return rulesService;
-    });
+    private Task RulesAsync(Func<IShippingRulesService, Task> task) => App.RunAsync(services => task(services.GetRequiredService<IShippingRulesService>()));
 
     /// <summary>Enables the plug-in and adds an active rule; by default it replaces the rate of Ground with 1.</summary>
     private async Task<ShippingRule> AddRuleAsync(Action<ShippingRule> setUp = null)
