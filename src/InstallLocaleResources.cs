@@ -89,8 +89,8 @@ public static class InstallLocaleResources
         [PluginLocalizationDefaults.LogRuleDoNotMatchLengthDoesntMatch] = "The rule (id={0}) does not match: the length {1} is greater than {2}.",
         [PluginLocalizationDefaults.LogRuleDoNotMatchHeightMatch] = "The rule (id={0}) does not match: the height {1} is less than {2}.",
         [PluginLocalizationDefaults.LogRuleDoNotMatchHeightDoesntMatch] = "The rule (id={0}) does not match: the height {1} is greater than {2}.",
-        [PluginLocalizationDefaults.LogRuleDoNotMatchGirthMatch] = "The rule {0} (id={1}) does not match: the girth for the length {2} is less than {3}.",
-        [PluginLocalizationDefaults.LogRuleDoNotMatchGirthDoesntMatch] = "The rule {0} (id={1}) does not match: the girth for the length {2} is greater than {3}.",
+        [PluginLocalizationDefaults.LogRuleDoNotMatchGirthMatch] = "The rule {0} (id={1}) does not match: the girth {2} is less than {3}.",
+        [PluginLocalizationDefaults.LogRuleDoNotMatchGirthDoesntMatch] = "The rule {0} (id={1}) does not match: the girth {2} is greater than {3}.",
         ["ShippingRules.Common.CouponCode.Menu"] = "Coupon codes",
         ["ZENDATRA.Plugin.Shipping.ShippingRule"] = "Add a shipping rule"
     };

@@ -1,3 +1,4 @@
+using System.Globalization;
 using MelveVo.Plugin.Shipping.ShippingRules.Domain;
 using MelveVo.Plugin.Shipping.ShippingRules.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -126,6 +127,7 @@ public class CheckoutTests : AppTest
         await ExpectAsync(r => r.ActionType = ActionType.HideIfValid, new() { ["Express"] = 2 });
         await ExpectAsync(r => (r.ActionType, r.WeightFrom) = (ActionType.HideIfNotValid, 100), new() { ["Express"] = 2 });
         await ExpectAsync(r => r.WeightFrom = null, new() { ["Ground"] = 1, ["Express"] = 2 });
+        await ExpectAsync(r => (r.Priority, r.ActionType, r.IncludeShippingMethods) = (4, ActionType.ExitAndRemove, "Air"), new() { ["Ground"] = 10, ["Express"] = 2 });
     }
 
     [Fact]
@@ -267,6 +269,8 @@ public class CheckoutTests : AppTest
         await RequirementAppliesAsync(rule, true, RequirementCategory.ShippingAddress, "City", "Equal", "New York");
         await RequirementAppliesAsync(rule, false, RequirementCategory.ShippingAddress, "City", "Equal", "Boston");
         await RequirementAppliesAsync(rule, true, RequirementCategory.ShippingAddress, "City", "StartsWith", "new");
+        await RequirementAppliesAsync(rule, false, RequirementCategory.ShippingAddress, "City", "OneOf", "York, Boston");
+        await RequirementAppliesAsync(rule, true, RequirementCategory.ShippingAddress, "City", "OneOf", "Bos.*, New Y.*");
         await RequirementAppliesAsync(rule, true, RequirementCategory.ShippingAddress, "Country", "Equal", "1");
         await RequirementAppliesAsync(rule, false, RequirementCategory.ShippingAddress, "TwoLetterIsoCode", "NotEqual", "US");
         await RequirementAppliesAsync(rule, true, RequirementCategory.ShippingAddress, "ZipCode", "GreaterThan", "10000");
@@ -277,6 +281,11 @@ public class CheckoutTests : AppTest
         await RequirementAppliesAsync(rule, true, RequirementCategory.OrderTotals, nameof(OrderTotalOperators.OrderSubTotal), "GreaterThan", "15");
         await RequirementAppliesAsync(rule, false, RequirementCategory.OrderTotals, nameof(OrderTotalOperators.OrderTotal), "LessThan", "15");
         await RequirementAppliesAsync(rule, true, RequirementCategory.OrderTotals, nameof(OrderTotalOperators.NumberOfOrders), "Equal", "0");
+        var culture = CultureInfo.CurrentCulture;
+        App.Server.PreserveExecutionContext = true;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        await RequirementAppliesAsync(rule, true, RequirementCategory.OrderTotals, nameof(OrderTotalOperators.OrderSubTotal), "GreaterThan", "15.5");
+        CultureInfo.CurrentCulture = culture;
 
         await SetCustomerAttributeAsync(NopCustomerDefaults.CheckoutAttributes, "<Attributes><Attribute ID=\"1\"><Value>1</Value></Attribute></Attributes>", 1);
         await RequirementAppliesAsync(rule, true, RequirementCategory.CheckoutAttributes, "1", "Equal", "Yes");
@@ -329,6 +338,7 @@ public class CheckoutTests : AppTest
     public async Task PickupPointsFollowTheRules()
     {
         var rule = await AddRuleAsync(r => (r.ShippingCarriers, r.IncludeShippingMethods, r.Rate) = ("Pickup.ExamplePoints", "Downtown store", 0));
+        await AddRuleAsync(r => (r.Priority, r.ActionType, r.ShippingCarriers, r.IncludeShippingMethods) = (1, ActionType.ExitAndRemove, "Pickup.ExamplePoints", "Harbour"));
         async Task<Dictionary<string, decimal>> PickupPointsAsync() =>
             (await App.GetJsonAsync($"/checkout/pickup-points?customerId={ExampleApp.CustomerId}&items=1:1")).GetProperty("pickupPoints")
                 .EnumerateArray().ToDictionary(p => p.GetProperty("name").GetString(), p => p.GetProperty("pickupFee").GetDecimal());

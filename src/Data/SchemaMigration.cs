@@ -39,10 +39,6 @@ public class SchemaMigration : Migration
     /// </summary>
     private void RemoveTables()
     {
-        //ShippingRule
-        if (Schema.Table("ShippingRule").Column("Id").Exists())
-            Delete.Table("ShippingRule");
-
         //ShippingRuleProduct
         if (Schema.Table("ShippingRule_Product_Mapping").Column("Id").Exists())
             Delete.Table("ShippingRule_Product_Mapping");
@@ -54,5 +50,9 @@ public class SchemaMigration : Migration
         //ShippingRuleRequirement
         if (Schema.Table("ShippingRule_Requirement").Column("Id").Exists())
             Delete.Table("ShippingRule_Requirement");
+
+        //ShippingRule
+        if (Schema.Table("ShippingRule").Column("Id").Exists())
+            Delete.Table("ShippingRule");
     }
 }

@@ -125,7 +125,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         await LogIfEnabledAsync(
                             string.Format(
                                 await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchGirthMatch),
-                                shippingRule.Name, shippingRule.Id, length, shippingRule.GirthFrom));
+                                shippingRule.Name, shippingRule.Id, girth, shippingRule.GirthFrom));
                     }
                     return false;
                 }
@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         await LogIfEnabledAsync(
                             string.Format(
                                 await _localizationService.GetResourceAsync(PluginLocalizationDefaults.LogRuleDoNotMatchGirthDoesntMatch),
-                                shippingRule.Name, shippingRule.Id, length, shippingRule.GirthTo));
+                                shippingRule.Name, shippingRule.Id, girth, shippingRule.GirthTo));
                     }
                     return false;
                 }

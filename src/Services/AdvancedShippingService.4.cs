@@ -105,6 +105,7 @@ public partial class AdvancedShippingService : ShippingService
                 var exceptShippingMethods =
                     (shippingRule.ExceptShippingMethods ?? string.Empty).Split(new[] { "@@", "@", "|" },
                         StringSplitOptions.RemoveEmptyEntries);
+                var subjectedBefore = newCollect.Count;
 
                 foreach (var pickupPoint in itemPickupPoints.ToList())
                 {
@@ -174,7 +175,7 @@ public partial class AdvancedShippingService : ShippingService
                         await _logger.InsertLogAsync(Nop.Core.Domain.Logging.LogLevel.Warning, str.ToString());
                 }
 
-                if (shippingRule.ActionType == Domain.ActionType.Exit)
+                if (newCollect.Count > subjectedBefore && shippingRule.ActionType == Domain.ActionType.Exit)
                 {
                     foreach (var pickupPoint in itemPickupPoints)
                         newCollect.Add(pickupPoint);
@@ -182,7 +183,7 @@ public partial class AdvancedShippingService : ShippingService
                     break;
                 }
 
-                if (shippingRule.ActionType == Domain.ActionType.ExitAndRemove)
+                if (newCollect.Count > subjectedBefore && shippingRule.ActionType == Domain.ActionType.ExitAndRemove)
                 {
                     itemPickupPoints.Clear();
                     break;
@@ -202,7 +203,7 @@ public partial class AdvancedShippingService : ShippingService
                         str.AppendLine("HideIfNotValid");
 
                     foreach (var pickupPoint in itemPickupPoints.ToList())
-                        if (shippingCarriers.Any(s => s.Equals(pickupPoint.ProviderSystemName)) &&
+                        if (shippingCarriers.Any(s => s.Equals(pickupPoint.ProviderSystemName, StringComparison.InvariantCultureIgnoreCase)) &&
                             (!shippingMethods.Any() || shippingMethods.Any(s =>
                                 s.Equals(pickupPoint.Name, StringComparison.InvariantCultureIgnoreCase))))
                         {

@@ -151,7 +151,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         foreach (var so in toTest.ToList())
                         {
                             if (!splitshippingCarriers.Any()
-                                || splitshippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName)))
+                                || splitshippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName, StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 if (!splitIncludeShippingMethods.Any()
                                     || splitIncludeShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
@@ -173,6 +173,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                 if (showDebugInfo)
                     await LogIfEnabledAsync($"Validate Rule.True -> {rule.Id}");
+
+                var subjectedBefore = subjectedOptions.Count;
 
                 foreach (var so in toTest.ToList())
                 {
@@ -240,7 +242,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         await LogIfEnabledAsync(sb.ToString());
                 }
 
-                if (subjectedOptions.Any())
+                if (subjectedOptions.Count > subjectedBefore)
                 {
                     if (rule.ActionType == ActionType.Exit)
                     {

@@ -595,6 +595,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                     }
 
                     await LogIfEnabledAsync(debugSb.ToString());
+                    debugSb.Clear();
                 }
 
                 if (result == false && groupInteractionType == GroupInteractionType.And || result == true && groupInteractionType == GroupInteractionType.Or)

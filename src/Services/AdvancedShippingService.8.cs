@@ -36,7 +36,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
         if (storeId == 0) storeId = cart.FirstOrDefault().StoreId;
 
         var utcNow = DateTime.UtcNow;
-        var userNow = DateTime.Now;
+        var userNow = await _dateTimeHelper.ConvertToUserTimeAsync(utcNow, DateTimeKind.Utc);
 
         if (shippingRule.StartDateTimeUtc.HasValue && DateTime.SpecifyKind(shippingRule.StartDateTimeUtc.Value, DateTimeKind.Utc).CompareTo(utcNow) > 0)
         {

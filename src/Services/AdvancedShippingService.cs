@@ -30,6 +30,7 @@ using Nop.Services.Stores;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -166,7 +167,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                     try
                     {
-                        if (GetRegex(item.Trim()).Matches(leftString).Count > 0)
+                        if (GetRegex($"^(?:{item.Trim()})$").Matches(leftString).Count > 0)
                             return true;
                     }
                     catch { }
@@ -232,7 +233,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (string.IsNullOrWhiteSpace(filterOperator))
                 return false;
 
-            if (!decimal.TryParse(rightString, out var rightDecimal))
+            if (!decimal.TryParse(rightString, NumberStyles.Number, CultureInfo.InvariantCulture, out var rightDecimal))
                 return false;
 
             filterOperator = GetFilterOperator(filterOperator);
