@@ -15,47 +15,47 @@ public partial class AdvancedShippingService : ShippingService
     {
         var requirementOperator = requirement.RequirementOperator;
 
-        var _isMatch = TestIntegers(productCategoryId, ruleCategoryId, requirementOperator);
+        var isMatch = TestIntegers(productCategoryId, ruleCategoryId, requirementOperator);
 
         if (IsRequireAll(requirementOperator))
         {
-            if (!_isMatch)
+            if (!isMatch)
             {
                 if (showDebugInfo)
-                    debug.AppendLine($"IsChildAsync - Check 'ruleCategoryId:{ruleCategoryId}' IS REQUIRED, However - 'productCategoryId:{productCategoryId}' does not match, return:{_isMatch}");
-                return _isMatch;
+                    debug.AppendLine($"IsChildAsync - Check 'ruleCategoryId:{ruleCategoryId}' IS REQUIRED, However - 'productCategoryId:{productCategoryId}' does not match, return:{isMatch}");
+                return isMatch;
             }
         }
-        else if (_isMatch)
+        else if (isMatch)
         {
             if (showDebugInfo)
-                debug.AppendLine($"IsChildAsync - Check 'ruleCategoryId:{ruleCategoryId}' No required, however 'productCategoryId:{productCategoryId}' does match, return:{_isMatch}");
-            return _isMatch;
+                debug.AppendLine($"IsChildAsync - Check 'ruleCategoryId:{ruleCategoryId}' No required, however 'productCategoryId:{productCategoryId}' does match, return:{isMatch}");
+            return isMatch;
         }
 
         IList<Category> children = await _categoryService.GetAllCategoriesByParentCategoryIdAsync(ruleCategoryId, true);
         foreach (var child in children)
         {
             var categoryId = child.Id;
-            _isMatch = await IsChildAsync(categoryId, productCategoryId, requirement, debug);
+            isMatch = await IsChildAsync(categoryId, productCategoryId, requirement, debug);
             if (showDebugInfo)
-                debug.AppendLine($"IsChildAsync - Check Subcategory:{categoryId} is Child of 'productCategoryId:{productCategoryId}', return result:{_isMatch}");
+                debug.AppendLine($"IsChildAsync - Check Subcategory:{categoryId} is Child of 'productCategoryId:{productCategoryId}', return result:{isMatch}");
             if (IsRequireAll(requirementOperator))
-                if (!_isMatch)
+                if (!isMatch)
                 {
                     if (showDebugInfo)
-                        debug.AppendLine($"IsChildAsync - Check Category No Match, return:{_isMatch}");
-                    return _isMatch;
+                        debug.AppendLine($"IsChildAsync - Check Category No Match, return:{isMatch}");
+                    return isMatch;
                 }
             if (!IsRequireAll(requirementOperator))
-                if (_isMatch)
+                if (isMatch)
                 {
                     if (showDebugInfo)
-                        debug.AppendLine($"IsChildAsync - Check Category IS Child, return:{_isMatch}");
-                    return _isMatch;
+                        debug.AppendLine($"IsChildAsync - Check Category IS Child, return:{isMatch}");
+                    return isMatch;
                 }
         }
-        return _isMatch;
+        return isMatch;
     }
 
     #endregion

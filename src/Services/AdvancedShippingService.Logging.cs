@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services;
 
 public partial class AdvancedShippingService : ShippingService
 {
-    #region ===== Logging =====
+    #region Logging
     /// <summary>
     /// Writes a diagnostic message only when logging is enabled in the add-on settings.
     /// </summary>

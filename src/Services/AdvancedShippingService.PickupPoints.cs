@@ -54,7 +54,7 @@ public partial class AdvancedShippingService : ShippingService
             await _logger.InsertLogAsync(Nop.Core.Domain.Logging.LogLevel.Warning, str.ToString());
         }
 
-        var newCollect = new List<PickupPoint>();
+        var subjectedPickupPoints = new List<PickupPoint>();
 
         foreach (var shippingRule in shippingRules)
         {
@@ -105,7 +105,7 @@ public partial class AdvancedShippingService : ShippingService
                 var exceptShippingMethods =
                     (shippingRule.ExceptShippingMethods ?? string.Empty).Split(new[] { "@@", "@", "|" },
                         StringSplitOptions.RemoveEmptyEntries);
-                var subjectedBefore = newCollect.Count;
+                var subjectedBefore = subjectedPickupPoints.Count;
 
                 foreach (var pickupPoint in itemPickupPoints.ToList())
                 {
@@ -162,7 +162,7 @@ public partial class AdvancedShippingService : ShippingService
                         if (shippingRule.ActionType != Domain.ActionType.HideIfValid)
                         {
                             pickupPoint.PickupFee = CalculateRate(shippingRule, pickupPoint.PickupFee);
-                            newCollect.Add(pickupPoint);
+                            subjectedPickupPoints.Add(pickupPoint);
                         }
                     }
                     else
@@ -175,15 +175,15 @@ public partial class AdvancedShippingService : ShippingService
                         await _logger.InsertLogAsync(Nop.Core.Domain.Logging.LogLevel.Warning, str.ToString());
                 }
 
-                if (newCollect.Count > subjectedBefore && shippingRule.ActionType == Domain.ActionType.Exit)
+                if (subjectedPickupPoints.Count > subjectedBefore && shippingRule.ActionType == Domain.ActionType.Exit)
                 {
                     foreach (var pickupPoint in itemPickupPoints)
-                        newCollect.Add(pickupPoint);
+                        subjectedPickupPoints.Add(pickupPoint);
                     itemPickupPoints.Clear();
                     break;
                 }
 
-                if (newCollect.Count > subjectedBefore && shippingRule.ActionType == Domain.ActionType.ExitAndRemove)
+                if (subjectedPickupPoints.Count > subjectedBefore && shippingRule.ActionType == Domain.ActionType.ExitAndRemove)
                 {
                     itemPickupPoints.Clear();
                     break;
@@ -222,12 +222,12 @@ public partial class AdvancedShippingService : ShippingService
         }
 
         if (itemPickupPoints.Any())
-            newCollect.AddRange(itemPickupPoints);
+            subjectedPickupPoints.AddRange(itemPickupPoints);
 
         var pickupPoints = new List<PickupPoint>();
         foreach (var pickupPoint in response.PickupPoints)
         {
-            var item = newCollect.FirstOrDefault(s =>
+            var item = subjectedPickupPoints.FirstOrDefault(s =>
                 s.ProviderSystemName.Equals(pickupPoint.ProviderSystemName, StringComparison.InvariantCultureIgnoreCase) &&
                 s.Name.Equals(pickupPoint.Name, StringComparison.InvariantCultureIgnoreCase));
             if (item != null)

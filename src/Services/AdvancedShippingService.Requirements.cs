@@ -316,8 +316,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                     }
                     case RequirementCategory.SpecificationAttributes:
                     {
-                        var eprId = 0;
-                        if (cart.Any() && int.TryParse(requirement.RequirementProperty, out eprId))
+                        var specificationAttributeId = 0;
+                        if (cart.Any() && int.TryParse(requirement.RequirementProperty, out specificationAttributeId))
                         {
                             var operatorValue = IsNotEqualOperator(requirement.RequirementOperator);
 
@@ -341,7 +341,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                                         continue;
 
                                     var sa = await _specificationAttributeService.GetSpecificationAttributeByIdAsync(sao.SpecificationAttributeId);
-                                    if (sa is null || sa.Id != eprId) continue;
+                                    if (sa is null || sa.Id != specificationAttributeId) continue;
                                     
                                     queryValue = sao.Name ?? "";
                                     result = TestIntegers(sao.Id, requirement.RequirementValue, requirement.RequirementOperator);

@@ -234,13 +234,13 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
             || shippingRule.WidthFrom.HasValue || shippingRule.WidthTo.HasValue || shippingRule.HeightFrom.HasValue || shippingRule.HeightTo.HasValue
             || shippingRule.GirthFrom.HasValue || shippingRule.GirthTo.HasValue)
         {
-            var (getShippingOptionRequests, isFreeShipping) = await CreateShippingOptionRequestsAsync(cart, shippingAddress, storeId);
+            var (shippingOptionRequests, isFreeShipping) = await CreateShippingOptionRequestsAsync(cart, shippingAddress, storeId);
 
             if (shippingRule.WeightFrom.HasValue || shippingRule.WeightTo.HasValue)
             {
                 StringBuilder log = new();
                 var totalWeight = 0.0M;
-                foreach (var shippingOptionRequest in getShippingOptionRequests)
+                foreach (var shippingOptionRequest in shippingOptionRequests)
                 {
                     totalWeight += await GetTotalWeightAsync(shippingOptionRequest, ignoreFreeShippedItems: true);
                 }
@@ -254,7 +254,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                     }
 
                     log.AppendLine("shipping option request weights are as follows(package item):");
-                    foreach (var shippingOptionRequest in getShippingOptionRequests)
+                    foreach (var shippingOptionRequest in shippingOptionRequests)
                     {
                         log.AppendLine("----------------------------");
                         foreach (var item in shippingOptionRequest.Items)
@@ -307,7 +307,7 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                 }
                 else
                 {
-                    foreach (var shippingOptionRequest in getShippingOptionRequests)
+                    foreach (var shippingOptionRequest in shippingOptionRequests)
                     {
                         var dimensions = await GetDimensionsAsync(shippingOptionRequest.Items, ignoreFreeShippedItems: true);
                         totalWidth += dimensions.width;
@@ -352,9 +352,9 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                 if (!string.IsNullOrWhiteSpace(shippingRule.DiscountIdsApply) && !shippingRule.DiscountIdsApply.Split(',', StringSplitOptions.RemoveEmptyEntries).Any(d =>
                 {
                     var res = false;
-                    foreach (var discountForCaching in discounts)
+                    foreach (var discount in discounts)
                     {
-                        if (d.Equals(discountForCaching.Id.ToString()))
+                        if (d.Equals(discount.Id.ToString()))
                         {
                             res = true;
                             break;
@@ -372,12 +372,12 @@ public partial class AdvancedShippingService : ShippingService, IAdvancedShippin
                 if (!string.IsNullOrWhiteSpace(shippingRule.DiscountIdsSkip))
                 {
                     var ids = (shippingRule.DiscountIdsSkip ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
-                    foreach (var discountForCaching in discounts)
+                    foreach (var discount in discounts)
                     {
-                        if (ids.Any(d => d.Equals(discountForCaching.Id.ToString())))
+                        if (ids.Any(d => d.Equals(discount.Id.ToString())))
                         {
                             if (showDebugInfo)
-                                await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the current coupon code ({discountForCaching.Id}) exists in the specified ID ({shippingRule.DiscountIdsSkip}).");
+                                await LogIfEnabledAsync($"The rule ({shippingRule.Id}) is not applicable because the current coupon code ({discount.Id}) exists in the specified ID ({shippingRule.DiscountIdsSkip}).");
                             return false;
                         }
                     }

@@ -86,7 +86,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 return response;
             }
             
-            Int32 param_id = 0; //Next Step to run id. If 0 then start
+            var nextStepId = 0; //Next Step to run id. If 0 then start
             var toTest = new List<ShippingOption>();
             toTest.AddRange(response.ShippingOptions);
 
@@ -117,24 +117,24 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         sb.AppendLine($"EndDateTimeUtc {rule.EndDateTimeUtc}"); 
                     if (rule.StartTimeUtc.HasValue)
                     {
-                        var timeUtc = (await _dateTimeHelper.ConvertToUserTimeAsync(rule.StartTimeUtc.Value,
-                            DateTimeKind.Utc));
-                        sb.AppendLine($"StartTimeUtc {timeUtc.ToString("h:mm:ss tt")}");
+                        var userTime = await _dateTimeHelper.ConvertToUserTimeAsync(rule.StartTimeUtc.Value,
+                            DateTimeKind.Utc);
+                        sb.AppendLine($"StartTimeUtc {userTime.ToString("h:mm:ss tt")}");
                     }
                     if (rule.EndTimeUtc.HasValue)          
                     {
-                        var timeUtc = (await _dateTimeHelper.ConvertToUserTimeAsync(rule.EndTimeUtc.Value,
-                            DateTimeKind.Utc));
-                        sb.AppendLine($"EndTimeUtc {timeUtc.ToString("h:mm:ss tt")}");
+                        var userTime = await _dateTimeHelper.ConvertToUserTimeAsync(rule.EndTimeUtc.Value,
+                            DateTimeKind.Utc);
+                        sb.AppendLine($"EndTimeUtc {userTime.ToString("h:mm:ss tt")}");
                     }
 
                     await LogIfEnabledAsync(sb.ToString());
                 }
 
-                if (param_id != 0 && param_id != rule.Id)
+                if (nextStepId != 0 && nextStepId != rule.Id)
                     continue;
 
-                var splitshippingCarriers = (rule.ShippingCarriers ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                var splitShippingCarriers = (rule.ShippingCarriers ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 var splitIncludeShippingMethods = (rule.IncludeShippingMethods ?? "").Split(new string[] { "\r", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 var splitExceptShippingMethods = (rule.ExceptShippingMethods ?? "").Split(new string[] { "\r", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -150,8 +150,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                         foreach (var so in toTest.ToList())
                         {
-                            if (!splitshippingCarriers.Any()
-                                || splitshippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName, StringComparison.InvariantCultureIgnoreCase)))
+                            if (!splitShippingCarriers.Any()
+                                || splitShippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName, StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 if (!splitIncludeShippingMethods.Any()
                                     || splitIncludeShippingMethods.Any(s => s.Equals(so.Name, StringComparison.InvariantCultureIgnoreCase)))
@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                     if (showDebugInfo)
                         await LogIfEnabledAsync(sb.ToString());
 
-                    param_id = rule.ActionType == ActionType.Continue ? rule.NextStepId : 0;
+                    nextStepId = rule.ActionType == ActionType.Continue ? rule.NextStepId : 0;
                     continue;
                 }
 
@@ -183,9 +183,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                         sb.AppendLine(
                             $"so = {rule.Id} - {so.ShippingRateComputationMethodSystemName}: {so.Name} - rate = {so.Rate}");
 
-                    var validate = !splitshippingCarriers.Any();
+                    var validate = !splitShippingCarriers.Any();
 
-                    if (splitshippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName, StringComparison.InvariantCultureIgnoreCase)))
+                    if (splitShippingCarriers.Any(s => s.Equals(so.ShippingRateComputationMethodSystemName, StringComparison.InvariantCultureIgnoreCase)))
                     {
                         if (showDebugInfo) 
                             sb.AppendLine($"ShippingRateComputationMethodSystemName = true");
@@ -263,9 +263,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
                 if (rule.ActionType == ActionType.Continue)
                 {
-                    param_id = rule.NextStepId;
+                    nextStepId = rule.NextStepId;
                 }
-                else param_id = 0;
+                else nextStepId = 0;
             }
 
             if (toTest.Any())
@@ -274,11 +274,11 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 subjectedOptions.AddRange(toTest);
             }
 
-            var allowedshippingOptions = new List<ShippingOption>();
+            var allowedShippingOptions = new List<ShippingOption>();
 
             foreach (var option in response.ShippingOptions)
             {
-                var tmp = subjectedOptions.FirstOrDefault(s =>
+                var subjectedOption = subjectedOptions.FirstOrDefault(s =>
                     s.ShippingRateComputationMethodSystemName.Equals(
                         option.ShippingRateComputationMethodSystemName,
                         StringComparison.InvariantCultureIgnoreCase
@@ -288,13 +288,13 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                     )
                 );
 
-                if (tmp != null)
+                if (subjectedOption != null)
                 {
-                    allowedshippingOptions.Add(tmp);
+                    allowedShippingOptions.Add(subjectedOption);
                 }
             }
 
-            response.ShippingOptions = allowedshippingOptions;
+            response.ShippingOptions = allowedShippingOptions;
 
             if (showDebugInfo)
             {
