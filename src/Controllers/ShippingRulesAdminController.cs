@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
         private readonly IWebHelper _webHelper;
         private readonly ILogger _logger;
         private readonly TestDataPlugin _versionService;
-        private readonly ZENDATRALogger _fnsLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         private bool _showDebugInfo = false;
 
@@ -93,7 +93,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
             ILogger logger,
             IWebHelper webHelper,
             TestDataPlugin vsn,
-            ZENDATRALogger fnsLogger)
+            ZENDATRALogger zendatraLogger)
             
         {
             _categoryModelFactory = categoryModelFactory;
@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
             _logger = logger;
             _versionService = vsn;
             _showDebugInfo = _shippingRulesSettings.showDebugInfo;
-            _fnsLogger = fnsLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         #endregion
@@ -130,7 +130,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
         {
             if (_showDebugInfo)
             {
-                await _fnsLogger.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
             }
         }
 
@@ -580,8 +580,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
             //attributes
             var attributesXml = "";
             var warnings = new List<string>();
-            var productAttribute = await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(product.Id);
-            var attributes = productAttribute
+            var productAttributeMappings = await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(product.Id);
+            var attributes = productAttributeMappings
                 .Where(x => !x.IsNonCombinable())
                 .ToList();
 
@@ -724,12 +724,12 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
         {
             var requirements = new List<ShippingRuleModel.RequirementMetaInfo>();
 
-            var ShippingRule = await _shippingRulesService.GetShippingRuleByIdAsync(externalId);
-            if (ShippingRule == null)
+            var shippingRule = await _shippingRulesService.GetShippingRuleByIdAsync(externalId);
+            if (shippingRule == null)
                 return Json(requirements);
 
-            var shippingRuleRequirements = await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(ShippingRule.Id, false);
-            var currentRequirements = await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(ShippingRule.Id, false);
+            var shippingRuleRequirements = await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(shippingRule.Id, false);
+            var currentRequirements = await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(shippingRule.Id, false);
             var shippingRuleRequirement = currentRequirements.FirstOrDefault(
                 requirement => requirement.Id == requirementId);
 
@@ -750,7 +750,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
                     {
                         var defaultGroup = new ShippingRuleRequirement
                         {
-                            ShippingRuleId = ShippingRule.Id,
+                            ShippingRuleId = shippingRule.Id,
                             IsGroup = true,
                             InteractionType = GroupInteractionType.And,
                             RequirementCategory = RequirementCategory
@@ -774,14 +774,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
                 }
             }
 
-            shippingRuleRequirements = await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(ShippingRule.Id, false);
+            shippingRuleRequirements = await _shippingRulesService.GetRequirementsByShippingRuleIdAsync(shippingRule.Id, false);
 
             var groupRequirements = shippingRuleRequirements.Where(requirement => !requirement.ParentId.HasValue && requirement.IsGroup).ToList();
             var interactionType = groupRequirements.FirstOrDefault()?.InteractionType;
             if (interactionType != null)
             {
                 var requirementMetaInfoList = await GetRequirementMetaInfos(groupRequirements,
-                    interactionType.Value, ShippingRule);
+                    interactionType.Value, shippingRule);
 
                 requirements = requirementMetaInfoList.ToList();
             }
@@ -927,10 +927,10 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
 
             var html = await RenderPartialViewToStringAsync(GetViewPath("ShippingRulesRequirementValues"), model);
 
-            IList<JueryAnswer> operators = new List<JueryAnswer>();
+            IList<JQueryAnswer> operators = new List<JQueryAnswer>();
             foreach (var item in model.AvailableOperators)
             {
-                operators.Add(new JueryAnswer
+                operators.Add(new JQueryAnswer
                 {
                     id = item.Value,
                     name = item.Text
@@ -972,7 +972,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
                 if (requirement.IsGroup)
                 {
                     //it's a group
-                    var childRequirements = await _shippingRulesService.GetDiscountRequirementsByParentAsync(requirement);
+                    var childRequirements = await _shippingRulesService.GetRequirementsByParentAsync(requirement);
 
                     //recursive...
                     var requirementMetaInfoList =
@@ -1000,7 +1000,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
             var requirementsToDelete = requirements.ToList();
             for (var i = 0; i < requirementsToDelete.Count; i++)
             {
-                var childRequirements = await _shippingRulesService.GetDiscountRequirementsByParentAsync(requirementsToDelete[i]);
+                var childRequirements = await _shippingRulesService.GetRequirementsByParentAsync(requirementsToDelete[i]);
                 if (childRequirements.Any())
                     await DeleteRequirements(childRequirements);
 
@@ -1012,8 +1012,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
         {
             if (model.CheckedShippingCarriers != null)
             {
-                var shippingCarriers = string.Join(",", model.CheckedShippingCarriers);
-                shippingRule.ShippingCarriers = shippingCarriers;
+                shippingRule.ShippingCarriers = string.Join(",", model.CheckedShippingCarriers);
             }
             else
             {
@@ -1022,8 +1021,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
 
             if (model.CheckedDaysOfWeek != null)
             {
-                var daysOfWeek = string.Join(",", model.CheckedDaysOfWeek);
-                shippingRule.DaysOfWeek = daysOfWeek;
+                shippingRule.DaysOfWeek = string.Join(",", model.CheckedDaysOfWeek);
             }
             else
             {
@@ -1032,8 +1030,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
 
             if (model.CheckedDiscountsApply != null)
             {
-                var Apply = string.Join(",", model.CheckedDiscountsApply);
-                shippingRule.DiscountIdsApply = Apply;
+                shippingRule.DiscountIdsApply = string.Join(",", model.CheckedDiscountsApply);
             }
             else
             {
@@ -1042,8 +1039,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Controllers
 
             if (model.CheckedDiscountsSkip != null)
             {
-                var Skip = string.Join(",", model.CheckedDiscountsSkip);
-                shippingRule.DiscountIdsSkip = Skip;
+                shippingRule.DiscountIdsSkip = string.Join(",", model.CheckedDiscountsSkip);
             }
             else
             {

@@ -534,7 +534,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
                 ExternalId = requirement.ShippingRuleId,
                 IsGroup = requirement.IsGroup,
                 InteractionType = requirement.InteractionType,
-                ChildRequirements = await GetRequirementsForCachingAsync((await _shippingRulesService.GetDiscountRequirementsByParentAsync(requirement))),
+                ChildRequirements = await GetRequirementsForCachingAsync(await _shippingRulesService.GetRequirementsByParentAsync(requirement)),
                 RequirementCategory = requirement.RequirementCategory,
                 RequirementProperty = requirement.RequirementProperty,
                 RequirementOperator = requirement.RequirementOperator,

@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
         Task UpdateShippingRuleRequirementAsync(ShippingRuleRequirement shippingRuleRequirement);
 
-        Task<IList<ShippingRuleRequirement>> GetDiscountRequirementsByParentAsync(ShippingRuleRequirement shippingRuleRequirement);
+        Task<IList<ShippingRuleRequirement>> GetRequirementsByParentAsync(ShippingRuleRequirement shippingRuleRequirement);
 
         Task<IList<ShippingRuleCouponCode>> GetCouponCodesByShippingRuleIdAsync(int shippingRuleId);
 

@@ -12,8 +12,8 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
     public class ShippingRulesService : IShippingRulesService
     {
         #region Fields
-        private readonly IRepository<ShippingRule> _shippingRuleMapRepository;
-        private readonly IRepository<ShippingRuleRequirement> _shippingRuleRequirementMapRepository;
+        private readonly IRepository<ShippingRule> _shippingRuleRepository;
+        private readonly IRepository<ShippingRuleRequirement> _shippingRuleRequirementRepository;
         private readonly IRepository<ShippingRuleCouponCode> _shippingRuleCouponCodeMapRepository;
         private readonly IRepository<ShippingRuleProduct> _shippingRuleProductMapRepository;
         private readonly IEventPublisher _eventPublisher;
@@ -23,14 +23,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
 
         #region Ctor
 
-        public ShippingRulesService(IRepository<ShippingRule> shippingRuleMapRepository,
-               IRepository<ShippingRuleRequirement> shippingRuleRequirementMapRepository,
+        public ShippingRulesService(IRepository<ShippingRule> shippingRuleRepository,
+               IRepository<ShippingRuleRequirement> shippingRuleRequirementRepository,
                IRepository<ShippingRuleCouponCode> shippingRuleCouponCodeMapRepository,
                IRepository<ShippingRuleProduct> shippingRuleProductMapRepository,
                IEventPublisher eventPublisher)
         {
-            _shippingRuleMapRepository = shippingRuleMapRepository;
-            _shippingRuleRequirementMapRepository = shippingRuleRequirementMapRepository;
+            _shippingRuleRepository = shippingRuleRepository;
+            _shippingRuleRequirementRepository = shippingRuleRequirementRepository;
             _shippingRuleCouponCodeMapRepository = shippingRuleCouponCodeMapRepository;
             _shippingRuleProductMapRepository = shippingRuleProductMapRepository;
             _eventPublisher = eventPublisher;
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
         /// <returns>Paged list of shipping rules</returns>
         public virtual async Task<IPagedList<ShippingRule>> GetAllShippingRulesAsync(int pageIndex = 0, int pageSize = int.MaxValue - 1, bool showHidden = false)
         {
-            return await _shippingRuleMapRepository.GetAllPagedAsync(query =>
+            return await _shippingRuleRepository.GetAllPagedAsync(query =>
             {
                 if (!showHidden)
                     query = query.Where(rule => rule.IsActive);
@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRuleId == 0)
                 return null;
 
-            return await _shippingRuleMapRepository.GetByIdAsync(shippingRuleId);
+            return await _shippingRuleRepository.GetByIdAsync(shippingRuleId);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRule == null)
                 throw new ArgumentNullException(nameof(shippingRule));
 
-            await _shippingRuleMapRepository.InsertAsync(shippingRule);
+            await _shippingRuleRepository.InsertAsync(shippingRule);
 
             //event notification
             await _eventPublisher.EntityInsertedAsync(shippingRule);
@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRule == null)
                 throw new ArgumentNullException(nameof(shippingRule));
 
-            await _shippingRuleMapRepository.UpdateAsync(shippingRule);
+            await _shippingRuleRepository.UpdateAsync(shippingRule);
 
             //event notification
             await _eventPublisher.EntityUpdatedAsync(shippingRule);
@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRule == null)
                 throw new ArgumentNullException(nameof(shippingRule));
 
-            await _shippingRuleMapRepository.DeleteAsync(shippingRule);
+            await _shippingRuleRepository.DeleteAsync(shippingRule);
 
             //event notification
             await _eventPublisher.EntityDeletedAsync(shippingRule);
@@ -129,15 +129,15 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRuleId == 0)
                 return new List<ShippingRuleRequirement>();
 
-            var query = _shippingRuleRequirementMapRepository.Table;
+            var query = _shippingRuleRequirementRepository.Table;
 
             if (shippingRuleId > 0)
-                query = query.Where(discountReq => discountReq.ShippingRuleId == shippingRuleId);
+                query = query.Where(requirement => requirement.ShippingRuleId == shippingRuleId);
 
             if (topLevelOnly)
-                query = query.Where(discountReq => !discountReq.ParentId.HasValue);
+                query = query.Where(requirement => !requirement.ParentId.HasValue);
 
-            query = query.OrderBy(discountReq => discountReq.Id);
+            query = query.OrderBy(requirement => requirement.Id);
 
             return await query.ToListAsync();
         }
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRuleRequirementId == 0)
                 return null;
 
-            return await _shippingRuleRequirementMapRepository.GetByIdAsync(shippingRuleRequirementId);
+            return await _shippingRuleRequirementRepository.GetByIdAsync(shippingRuleRequirementId);
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRuleRequirement == null)
                 throw new ArgumentNullException(nameof(shippingRuleRequirement));
 
-            await _shippingRuleRequirementMapRepository.DeleteAsync(shippingRuleRequirement);
+            await _shippingRuleRequirementRepository.DeleteAsync(shippingRuleRequirement);
 
             //event notification
             await _eventPublisher.EntityDeletedAsync(shippingRuleRequirement);
@@ -179,7 +179,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRuleRequirement == null)
                 throw new ArgumentNullException(nameof(shippingRuleRequirement));
 
-            await _shippingRuleRequirementMapRepository.InsertAsync(shippingRuleRequirement);
+            await _shippingRuleRequirementRepository.InsertAsync(shippingRuleRequirement);
 
             //event notification
             await _eventPublisher.EntityInsertedAsync(shippingRuleRequirement);
@@ -194,7 +194,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             if (shippingRuleRequirement == null)
                 throw new ArgumentNullException(nameof(shippingRuleRequirement));
 
-            await _shippingRuleRequirementMapRepository.UpdateAsync(shippingRuleRequirement);
+            await _shippingRuleRequirementRepository.UpdateAsync(shippingRuleRequirement);
 
             //event notification
             await _eventPublisher.EntityUpdatedAsync(shippingRuleRequirement);
@@ -205,14 +205,14 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
         /// </summary>
         /// <param name="shippingRuleRequirement">Shipping rule requirement</param>
         /// <returns>Shipping rule requirements</returns>
-        public virtual async Task<IList<ShippingRuleRequirement>> GetDiscountRequirementsByParentAsync(ShippingRuleRequirement shippingRuleRequirement)
+        public virtual async Task<IList<ShippingRuleRequirement>> GetRequirementsByParentAsync(ShippingRuleRequirement shippingRuleRequirement)
         {
             if (shippingRuleRequirement is null)
                 throw new ArgumentNullException(nameof(shippingRuleRequirement));
 
-            var query = _shippingRuleRequirementMapRepository.Table;
+            var query = _shippingRuleRequirementRepository.Table;
 
-            query = query.Where(discountReq => discountReq.ParentId == shippingRuleRequirement.Id);
+            query = query.Where(requirement => requirement.ParentId == shippingRuleRequirement.Id);
 
             return await query.ToListAsync();
         }
@@ -231,9 +231,9 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
             var query = _shippingRuleCouponCodeMapRepository.Table;
 
             if (shippingRuleId > 0)
-                query = query.Where(dc => dc.ShippingRuleId == shippingRuleId);
+                query = query.Where(couponCode => couponCode.ShippingRuleId == shippingRuleId);
 
-            query = query.OrderBy(dc => dc.Id);
+            query = query.OrderBy(couponCode => couponCode.Id);
 
             return await query.ToListAsync();
         }
@@ -307,7 +307,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Services
         {
             return await _shippingRuleProductMapRepository.GetAllPagedAsync(query =>
             {
-                query = query.Where(query => query.ShippingRuleId == shippingRuleId);
+                query = query.Where(product => product.ShippingRuleId == shippingRuleId);
 
                 query = query.OrderBy(n => n.Id);
 

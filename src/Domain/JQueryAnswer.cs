@@ -1,6 +1,6 @@
 namespace MelveVo.Plugin.Shipping.ShippingRules.Domain;
 
-public class JueryAnswer
+public class JQueryAnswer
 {
     public string id { get; set; }
     public string name { get; set; }
