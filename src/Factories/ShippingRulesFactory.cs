@@ -125,17 +125,17 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Factories
         /// <summary>
         /// Prepare shipping rule coupon code model
         /// </summary>
-        /// <param name="tableRateCouponCodeModel">Shipping rule coupon code model</param>
+        /// <param name="shippingRuleCouponCodeModel">Shipping rule coupon code model</param>
         /// <param name="shippingRule">Shipping rule</param>
-        protected virtual void PrepareShippingRuleCouponCodeModel(ShippingRuleCouponCodeModel tableRateCouponCodeModel, ShippingRule shippingRule)
+        protected virtual void PrepareShippingRuleCouponCodeModel(ShippingRuleCouponCodeModel shippingRuleCouponCodeModel, ShippingRule shippingRule)
         {
-            if (tableRateCouponCodeModel == null)
-                throw new ArgumentNullException(nameof(tableRateCouponCodeModel));
+            if (shippingRuleCouponCodeModel == null)
+                throw new ArgumentNullException(nameof(shippingRuleCouponCodeModel));
 
             if (shippingRule == null)
                 throw new ArgumentNullException(nameof(shippingRule));
 
-            tableRateCouponCodeModel.ShippingRuleId = shippingRule.Id;
+            shippingRuleCouponCodeModel.ShippingRuleId = shippingRule.Id;
         }
 
         #endregion
@@ -752,12 +752,12 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Factories
                 #region Available Products
 
                 case RequirementCategory.Product:
-                    var products = (await _vendorService.GetAllVendorsAsync(pageSize: int.MaxValue)).OrderBy(s => s.DisplayOrder).ThenBy(s => s.Name).ThenBy(s => s.Id);
+                    var vendors = (await _vendorService.GetAllVendorsAsync(pageSize: int.MaxValue)).OrderBy(s => s.DisplayOrder).ThenBy(s => s.Name).ThenBy(s => s.Id);
                     var warehouses = (await _shippingService.GetAllWarehousesAsync()).OrderBy(s => s.Name).ThenBy(s => s.Id);
 
                     foreach (ProductOperators productOperator in Enum.GetValues(typeof(ProductOperators)))
                     {
-                        if ((productOperator == ProductOperators.Vendor && !products.Any())
+                        if ((productOperator == ProductOperators.Vendor && !vendors.Any())
                             || (productOperator == ProductOperators.Warehouse && !warehouses.Any()))
                             continue;
 
@@ -803,7 +803,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Factories
 
                         case ProductOperators.Vendor:
                             {
-                                foreach (var v in products)
+                                foreach (var v in vendors)
                                 {
                                     model.AvailableValues.Add(new SelectListItem
                                     {
@@ -969,12 +969,12 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Factories
             var attributes = await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(product.Id);
             foreach (var attribute in attributes)
             {
-                var pam = await _productAttributeService.GetProductAttributeByIdAsync(attribute.ProductAttributeId);
+                var productAttribute = await _productAttributeService.GetProductAttributeByIdAsync(attribute.ProductAttributeId);
                 var pvaModel = new ShippingRuleProductModel.ProductAttributeModel
                 {
                     Id = attribute.Id,
                     ProductAttributeId = attribute.ProductAttributeId,
-                    Name = pam?.Name,
+                    Name = productAttribute?.Name,
                     TextPrompt = attribute.TextPrompt,
                     IsRequired = attribute.IsRequired,
                     AttributeControlType = attribute.AttributeControlType,

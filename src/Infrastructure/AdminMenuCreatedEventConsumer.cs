@@ -36,13 +36,13 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         if (!await _permissionService.AuthorizeAsync("ManagePlugins"))
             return;
 
-        var pluginNode = eventMessage.RootMenuItem;
+        var rootNode = eventMessage.RootMenuItem;
 
-        var companyNode = pluginNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Plugin.Shipping");
+        var shippingNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Plugin.Shipping");
 
-        if (companyNode == null)
+        if (shippingNode == null)
         {
-            companyNode = new AdminMenuItem
+            shippingNode = new AdminMenuItem
             {
                 Visible = true,
                 SystemName = "Shipping",
@@ -50,7 +50,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
                 IconClass = "fas fa-truck"
             };
 
-            pluginNode.ChildNodes.Add(companyNode);
+            rootNode.ChildNodes.Add(shippingNode);
         }
 
         var manageMenuItem = new AdminMenuItem()
@@ -61,8 +61,8 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
             IconClass = "fas fa-truck"
         };
   
-        companyNode.ChildNodes.Add(manageMenuItem);
-        companyNode.ChildNodes = companyNode.ChildNodes.OrderBy(p => p.Title).ToList();
+        shippingNode.ChildNodes.Add(manageMenuItem);
+        shippingNode.ChildNodes = shippingNode.ChildNodes.OrderBy(p => p.Title).ToList();
 
         var ruleMenuItem = new AdminMenuItem()
         {
