@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Shipping.ShippingRules
                 Enabled = false,
                 SerialNumber = "",
                 showDebugInfo = false,
-                Version = 1_2_4
+                Version = PluginLog.ReleaseVersion
             });
 
             await base.InstallAsync();
@@ -64,11 +64,11 @@ namespace MelveVo.Plugin.Shipping.ShippingRules
         {
             var settingService = EngineContext.Current.Resolve<ISettingService>();
             var settings = EngineContext.Current.Resolve<ShippingRulesSettings>();
-            if (settings.Version < 1_2_4)
+            if (settings.Version < PluginLog.ReleaseVersion)
             {
                 await InstallLocaleResources.UpdateAsync();
 
-                settings.Version = 1_2_4;
+                settings.Version = PluginLog.ReleaseVersion;
                 await settingService.SaveSettingAsync(settings);
             }
         }
