@@ -490,13 +490,13 @@ namespace MelveVo.Plugin.Shipping.ShippingRules.Factories
                 {
                     checkedDaysOfWeek = shippingRule.DaysOfWeek.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 }
-                foreach (Domain.DayOfWeek pc in Enum.GetValues(typeof(Domain.DayOfWeek)))
+                foreach (Domain.DayOfWeek dayOfWeek in Enum.GetValues(typeof(Domain.DayOfWeek)))
                 {
                     model.AvailableDaysOfWeek.Add(new SelectListItem
                     {
-                        Text = await _localizationService.GetLocalizedEnumAsync(pc),
-                        Value = ((int)pc).ToString(),
-                        Selected = checkedDaysOfWeek.Any(p => p.Equals(((int)pc).ToString(), StringComparison.InvariantCultureIgnoreCase))
+                        Text = await _localizationService.GetLocalizedEnumAsync(dayOfWeek),
+                        Value = ((int)dayOfWeek).ToString(),
+                        Selected = checkedDaysOfWeek.Any(p => p.Equals(((int)dayOfWeek).ToString(), StringComparison.InvariantCultureIgnoreCase))
                     });
                 }
 
